@@ -137,7 +137,7 @@ namespace EnvioWebService
             return resultado;
         }
 
-        public DataTable ObtenerConjunto(string pSQL)
+        public DataTable ObtenerConjunto(string pSQL, params MySqlParameter[] parametros)
         {
             MySqlConnection Conn = null;
             DataTable objdt = new DataTable();
@@ -148,6 +148,7 @@ namespace EnvioWebService
                 AbrirConexion(Conn, null);
                 adapter = new MySqlDataAdapter(pSQL, Conn);
                 adapter.SelectCommand.CommandTimeout = 180;
+                adapter.SelectCommand.Parameters.AddRange(parametros);
                 objdt = new DataTable();
                 adapter.Fill(objdt);
             }

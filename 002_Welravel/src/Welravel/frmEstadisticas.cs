@@ -35,8 +35,8 @@ namespace Welravel
             // text.
             try
             {
-                txtTotalGeneral2018.Text = Convert.ToString(Convert.ToString(Estadisticas.ObtenerTotalGeneral2018()));
-                txtTotalEnviado2018.Text = Convert.ToString(Estadisticas.ObtenerTotalEnviado2018());
+                txtTotalGeneral2018.Text = Convert.ToString(Convert.ToString(Estadisticas.ObtenerTotalGeneral()));
+                txtTotalEnviado2018.Text = Convert.ToString(Estadisticas.ObtenerTotalEnviado());
             }
             catch (Exception ex)
             {
