@@ -13,6 +13,22 @@ namespace EnvioWebService.Tests
     }
 
     /// <summary>
+    /// A test that starts and ends with empty staging tables.
+    /// </summary>
+    public abstract class PruebaBaseDatos : System.IDisposable
+    {
+        protected PruebaBaseDatos()
+        {
+            BaseDatos.Limpiar();
+        }
+
+        public virtual void Dispose()
+        {
+            BaseDatos.Limpiar();
+        }
+    }
+
+    /// <summary>
     /// Direct access to webservice44 for the tests' own rows.
     /// </summary>
     public static class BaseDatos

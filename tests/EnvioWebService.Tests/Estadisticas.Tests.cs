@@ -6,7 +6,7 @@ using Xunit;
 namespace EnvioWebService.Tests
 {
     [Collection("BaseDatos")]
-    public class EstadisticasTests
+    public class EstadisticasTests : PruebaBaseDatos
     {
         private static string Texto(Form ventana, string nombre)
         {
@@ -16,7 +16,6 @@ namespace EnvioWebService.Tests
         [Fact]
         public void LaVentanaMuestraLosTotalesYRefrescarLosActualiza()
         {
-            BaseDatos.Limpiar();
             BaseDatos.Ejecutar("INSERT INTO encabezado (_44, clave, fecha, tipo_documento, estado_envio) VALUES " +
                 "(1, 'A', NOW(), '01', '1'), (1, 'B', NOW(), '01', '1'), (1, 'C', NOW(), '04', NULL)");
 
