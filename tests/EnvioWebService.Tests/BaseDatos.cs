@@ -46,6 +46,27 @@ namespace EnvioWebService.Tests
             }
         }
 
+        /// <summary>
+        /// Inserts one row from column and value pairs and returns its id.
+        /// </summary>
+        public static int Insertar(string tabla, params object[] columnasYValores)
+        {
+            string columnas = "", valores = "";
+            using (MySqlConnection conexion = new MySqlConnection(Cadena))
+            using (MySqlCommand comando = new MySqlCommand("", conexion))
+            {
+                for (int i = 0; i < columnasYValores.Length; i += 2)
+                {
+                    columnas += (i > 0 ? ", `" : "`") + columnasYValores[i] + "`";
+                    valores += (i > 0 ? ", @p" : "@p") + i;
+                    comando.Parameters.AddWithValue("@p" + i, columnasYValores[i + 1]);
+                }
+                comando.CommandText = "INSERT INTO " + tabla + " (" + columnas + ") VALUES (" + valores + "); SELECT LAST_INSERT_ID();";
+                conexion.Open();
+                return System.Convert.ToInt32(comando.ExecuteScalar());
+            }
+        }
+
         public static DataTable Consultar(string sql, params MySqlParameter[] parametros)
         {
             using (MySqlDataAdapter adaptador = new MySqlDataAdapter(sql, Cadena))

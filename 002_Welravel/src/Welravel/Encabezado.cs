@@ -296,8 +296,8 @@ namespace Welravel
                 Registro = new Encabezado();
                 // A failure in one row does not stop the loop. The row is still added with
                 // whatever fields were set before the exception, and the error text is appended to
-                // mensaje_envio. error_encabezado is set on this instance, not on the row, and
-                // once true it stays true.
+                // mensaje_envio. error_encabezado is set on that row, so Core stores it unsent
+                // without posting it.
                 try
                 {
                     Registro.id = Convert.ToInt32(Tabla.Rows[i]["id"]);
@@ -477,7 +477,7 @@ namespace Welravel
                 catch (Exception e)
                 {
                     Registro.mensaje_envio = Registro.mensaje_envio + "Error en encabezado: " + e.Message;
-                    error_encabezado = true;
+                    Registro.error_encabezado = true;
                 }
                 registros.Add(Registro);
             }

@@ -209,7 +209,7 @@ namespace Welravel
 
         /// <summary>
         /// Every row becomes a record, even when it fails validation. The error text goes on that
-        /// record's mensaje_envio, and the batch-wide error_recibo_encabezado flag is set. Fields
+        /// record's mensaje_envio, and that record's error_recibo_encabezado flag is set. Fields
         /// after the failing one keep their defaults.
         /// </summary>
         private void EncabezadoDeTablaALista(DataTable Tabla)
@@ -408,7 +408,7 @@ namespace Welravel
                     // Only the first failing field is recorded, because the throw skips every
                     // check after it.
                     registro_recibo_encabezado.mensaje_envio += "Error en recibo_encabezado: " + z.Message;
-                    error_recibo_encabezado = true;
+                    registro_recibo_encabezado.error_recibo_encabezado = true;
                 }
 
                 //Guardar el registro en la lista
