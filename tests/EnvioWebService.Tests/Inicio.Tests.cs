@@ -1,0 +1,99 @@
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace EnvioWebService.Tests
+{
+    [Collection("BaseDatos")]
+    public class InicioTests : PruebaBaseDatos
+    {
+        /// <summary>
+        /// One timer step with a user answering every message box the step shows.
+        /// </summary>
+        private static void PasoDelTemporizador()
+        {
+            using (Timer usuario = new Timer { Interval = 200 })
+            {
+                usuario.Tick += (sender, e) =>
+                {
+                    foreach (Form ventana in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToArray())
+                        ventana.Close();
+                };
+                usuario.Start();
+                Program.EjecutarCiclo();
+            }
+        }
+
+        [Fact]
+        public void UnPasoLlevaUnaFacturaDelPuntoDeVentaHastaAceptada()
+        {
+            using (ServidorAPI servidor = new ServidorAPI())
+            using (PuntoVenta puntoVenta = new PuntoVenta())
+            {
+                puntoVenta.Ejecutar("INSERT INTO TABLA250 (FACTURA, SERIE, SERIE2, CODIGO, FECHACREA, HORA, EFECTIVO, MONTO) VALUES (101, 'CON', 'CON', 0, '2025-11-05', '10:15:30', 1130, 1130)");
+                puntoVenta.Ejecutar("INSERT INTO TABLA103 (FACTURA, SERIE, CODIGO, ARTICULO, CABYS, FAMILIA, CANTIDAD, PVENTA, DESCUENTO, CODIMPU, TARIFA, IMPUESTO, BASE) " +
+                    "VALUES (101, 'CON', 'P1', 'Arroz', '2820799990000', 1, 2, 500, 0, 1, 8, 13, 100)");
+
+                PasoDelTemporizador();
+
+                DataRow factura = BaseDatos.Consultar("SELECT * FROM encabezado").Rows.Cast<DataRow>().Single();
+                Assert.Equal("1", factura["estado_envio"]);
+                Assert.Equal("1", factura["estado_hacienda"]);
+                Assert.NotNull(servidor.Documento((string)factura["clave"]));
+                Assert.Equal("TERMINADO", puntoVenta.Consultar("SELECT TRIBUTA FROM TABLA250").Rows[0]["TRIBUTA"]);
+            }
+        }
+
+        [Fact]
+        public void UnaParteQueFallaSeReportaYLasSiguientesCorren()
+        {
+            using (ServidorAPI servidor = new ServidorAPI())
+            {
+                // ruta names a point-of-sale database that is not there.
+                BaseDatos.Ejecutar("INSERT INTO ruta VALUES ('/no/existe/punto_venta.db')");
+                int factura = EnvioTests.Encabezado("01", 1);
+                EnvioTests.Linea(factura, 1);
+
+                PasoDelTemporizador();
+
+                Assert.Equal("1", BaseDatos.Consultar("SELECT estado_hacienda FROM encabezado").Rows[0]["estado_hacienda"]);
+                string registro = File.ReadAllText(Path.Combine(servidor.Carpeta, "RegistrarError.log"));
+                Assert.Contains("SELECT * FROM TABLA250", registro);
+                Assert.Contains("SELECT * FROM TABLA350", registro);
+            }
+        }
+
+        [Fact]
+        public void ElDesinstaladorTerminaElProgramaYBorraLaInstalacion()
+        {
+            string raiz = Path.Combine(Path.GetTempPath(), "instalacion_" + Guid.NewGuid().ToString("N"));
+            string version = Path.Combine(raiz, "\\Version1");
+            Directory.CreateDirectory(version);
+            File.Copy(Path.Combine(PuntoVenta.Raiz, "001_Desinstalador", "bin", "Debug", "net48", "Desinstalador.exe"), Path.Combine(version, "Desinstalador.exe"));
+            File.Copy("/bin/sleep", Path.Combine(raiz, "EnvioWebService"));
+            File.Copy("/bin/sleep", Path.Combine(raiz, "OtroPrograma"));
+            Process.Start("chmod", "+x \"" + raiz + "/EnvioWebService\" \"" + raiz + "/OtroPrograma\"").WaitForExit();
+            Process envio = Process.Start(Path.Combine(raiz, "EnvioWebService"), "120");
+            Process otro = Process.Start(Path.Combine(raiz, "OtroPrograma"), "120");
+            try
+            {
+                Process desinstalador = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(version, "Desinstalador.exe") + "\"") { UseShellExecute = false });
+
+                Assert.True(desinstalador.WaitForExit(60000));
+                Assert.True(envio.HasExited);
+                Assert.False(otro.HasExited);
+                Assert.False(Directory.Exists(raiz));
+            }
+            finally
+            {
+                otro.Kill();
+                if (!envio.HasExited) envio.Kill();
+                if (Directory.Exists(raiz)) Directory.Delete(raiz, true);
+            }
+        }
+    }
+}
