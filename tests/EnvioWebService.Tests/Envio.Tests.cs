@@ -206,8 +206,14 @@ namespace EnvioWebService.Tests
                 "monto_total", 1000, "subtotal", 1000, "impuesto1_codigo", "01", "impuesto1_codigo_tarifa", "08", "impuesto1_tarifa", 13,
                 "impuesto1_factor_iva", 0, "impuesto1_monto", 130, "impuesto_neto", 130, "monto_total_linea", 1130);
 
+            // A receipt that fails its own checks is stored unsent and never posted.
+            int incompleto = BaseDatos.Insertar("recibo_encabezado", "_44", 1, "clave", Clave("10", 2), "fecha", DateTime.Now);
+
             Core.EnviarWebApiRecibos();
             Core.ObtenerEstadosWebApiRecibo();
+
+            Assert.Equal(new DateTime(1900, 1, 1), Fila("recibo_encabezado", incompleto)["fecha_envio"]);
+            Assert.Null(servidor.Documento(Clave("10", 2)));
 
             DataRow fila = Fila("recibo_encabezado", recibo);
             Assert.Equal("1", fila["estado_envio"]);
