@@ -133,6 +133,9 @@ namespace EnvioWebService.Tests
             // A line with empty taxes on an exempt CABYS gets the exempt IVA block.
             int exento = Encabezado("01", 4);
             Linea(exento, 1, "codigo_cabys", "0111100000100", "impuesto1_codigo", "0", "impuesto1_codigo_tarifa", "0", "impuesto1_tarifa", 0, "impuesto1_monto", 0);
+            // A line taxed under code 08 has no rate but an IVA factor; it loads and goes without Tarifa.
+            int bienes_usados = Encabezado("01", 5);
+            Linea(bienes_usados, 1, "impuesto1_codigo", "08", "impuesto1_codigo_tarifa", null, "impuesto1_tarifa", null, "impuesto1_factor_iva", 0.5m);
 
             Core.EnviarWebApi();
 
@@ -147,6 +150,8 @@ namespace EnvioWebService.Tests
             Assert.Equal("01", (string)servidor.Documento(Clave("01", 3)).Element("Receptor").Element("Identificacion").Element("Tipo"));
             XElement impuesto = servidor.Documento(Clave("01", 4)).Element("DetalleServicio").Element("LineaDetalle").Element("Impuesto");
             Assert.Equal(new[] { "01", "10", "0", "0" }, impuesto.Elements().Select(e => e.Value).ToArray());
+            impuesto = servidor.Documento(Clave("01", 5)).Element("DetalleServicio").Element("LineaDetalle").Element("Impuesto");
+            Assert.Equal(new[] { "Codigo", "FactorCalculoIVA", "Monto" }, servidor.Hijos(impuesto));
         }
 
         [Fact]

@@ -25,8 +25,8 @@ namespace EnvioWebService.Tests
 
         private void Venta(int factura, string serie, int cliente, string fecha, string extra = "", string valores = "")
         {
-            puntoVenta.Ejecutar("INSERT INTO TABLA250 (FACTURA, SERIE, SERIE2, CODIGO, FECHACREA, HORA, NUMNOTA, EFECTIVO, TARJETA, SINPE, TRANSFE, OTROS, MONTO, SUBTOTAL, DESCUENTO" + extra +
-                ") VALUES (" + factura + ", '" + serie + "', '" + serie + "', " + cliente + ", '" + fecha + "', '10:15:30', 0, 0, 0, 0, 0, 0, 2260, 2000, 0" + valores + ")");
+            puntoVenta.Ejecutar("INSERT INTO TABLA250 (FACTURA, SERIE, SERIE2, CODIGO, FECHACREA, HORA, NUMNOTA, MONEDA, TCAMBIO, EFECTIVO, TARJETA, SINPE, TRANSFE, OTROS, MONTO, SUBTOTAL, DESCUENTO" + extra +
+                ") VALUES (" + factura + ", '" + serie + "', '" + serie + "', " + cliente + ", '" + fecha + "', '10:15:30', 0, 0, 0, 0, 0, 0, 0, 0, 2260, 2000, 0" + valores + ")");
         }
 
         private void Detalle(int factura, string serie, string articulo, decimal cantidad, decimal precio)
@@ -80,6 +80,7 @@ namespace EnvioWebService.Tests
             Assert.Equal("juan@correo.example;pagos@correo.example", contado["correos_adicionales"]);
             Assert.Equal("01", contado["condicion_venta"]);
             Assert.Equal("052301", contado["codigo_actividad_emisor"]);
+            Assert.Equal(new object[] { "CRC", 1m }, new[] { contado["moneda"], contado["tipo_cambio"] });
             Assert.Equal(2, Lineas(contado));
             DataRow arroz = BaseDatos.Consultar("SELECT * FROM linea WHERE id_encabezado = " + contado["id"] + " AND numero_linea = 1").Rows[0];
             Assert.Equal("Arroz", arroz["detalle"]);
@@ -119,6 +120,29 @@ namespace EnvioWebService.Tests
             DataRow sin_detalle = Encabezado("00100001010000000104");
             DataRow linea = BaseDatos.Consultar("SELECT * FROM linea WHERE id_encabezado = " + sin_detalle["id"]).Rows.Cast<DataRow>().Single();
             Assert.Equal("Nota", linea["detalle"]);
+        }
+
+        [Fact]
+        public void LaExoneracionYElTipoDeCambioSeConsultanEnHacienda()
+        {
+            using (new ServidorAPI())
+            {
+                // This issuer bills in dollars at the day's selling rate.
+                puntoVenta.Ejecutar("UPDATE TABLAEMI SET CEDULA = '3101390755'");
+                Venta(101, "CON", 15, "2025-11-05", ", INCLUIREXO, NUMDOC", ", 1, 'AL-00012345-25'");
+                Detalle(101, "CON", "Arroz", 2, 500);
+                puntoVenta.Ejecutar("UPDATE TABLA103 SET IMPEXONERA = 130");
+
+                new clsRegistroGS().ObtenerEncabezadosPendientesGS();
+
+                DataRow factura = BaseDatos.Consultar("SELECT * FROM encabezado").Rows.Cast<DataRow>().Single();
+                Assert.Equal("USD", factura["moneda"]);
+                Assert.Equal(505.25m, factura["tipo_cambio"]);
+                DataRow linea = BaseDatos.Consultar("SELECT * FROM linea").Rows.Cast<DataRow>().Single();
+                Assert.Equal(new object[] { 1, "04", "AL-00012345-25", "01", new DateTime(2025, 10, 1), 13m, 130m, 0m },
+                    new[] { "exoneracion1_incluir", "exoneracion1_tipo_doc", "exoneracion1_numero_doc", "exoneracion1_institucion", "exoneracion1_fecha_doc",
+                        "exoneracion1_tarifa_exonerada", "exoneracion1_monto_exoneracion", "impuesto_neto" }.Select(c => linea[c]).ToArray());
+            }
         }
 
         [Fact]

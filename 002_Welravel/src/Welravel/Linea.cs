@@ -182,14 +182,14 @@ namespace Welravel
 					if (Tabla.Rows[i]["impuesto1_codigo"] == DBNull.Value) throw new Exception("impuesto1_codigo no puede ser un valor nulo.");
 					c.impuesto1_codigo = Convert.ToString(Tabla.Rows[i]["impuesto1_codigo"]).Trim();
 					c.impuesto1_codigo_otro = Convert.ToString(Tabla.Rows[i]["impuesto1_codigo_otro"]).Trim();
-					if (Tabla.Rows[i]["impuesto1_codigo_tarifa"] == DBNull.Value && (impuesto1_codigo == "01" || impuesto1_codigo == "07")) throw new Exception("impuesto1_codigo_tarifa no puede ser un valor nulo.");
+					if (Tabla.Rows[i]["impuesto1_codigo_tarifa"] == DBNull.Value && (c.impuesto1_codigo == "01" || c.impuesto1_codigo == "07")) throw new Exception("impuesto1_codigo_tarifa no puede ser un valor nulo.");
 					c.impuesto1_codigo_tarifa = Convert.ToString(Tabla.Rows[i]["impuesto1_codigo_tarifa"]).Trim();
-					if (Tabla.Rows[i]["impuesto1_tarifa"] == DBNull.Value && impuesto1_codigo != "08") throw new Exception("impuesto1_tarifa no puede ser un valor nulo.");
+					if (Tabla.Rows[i]["impuesto1_tarifa"] == DBNull.Value && c.impuesto1_codigo != "08") throw new Exception("impuesto1_tarifa no puede ser un valor nulo.");
 					// Here a null tarifa becomes 0 on the line itself. This can only be reached
 					// when the check above did not throw.
 					if (Tabla.Rows[i]["impuesto1_tarifa"] == DBNull.Value) c.impuesto1_tarifa = 0;
 					else c.impuesto1_tarifa = Convert.ToDecimal(Tabla.Rows[i]["impuesto1_tarifa"]);
-					if (Tabla.Rows[i]["impuesto1_factor_iva"] == DBNull.Value && impuesto1_codigo == "08") throw new Exception("impuesto1_factor_iva no puede ser un valor nulo.");
+					if (Tabla.Rows[i]["impuesto1_factor_iva"] == DBNull.Value && c.impuesto1_codigo == "08") throw new Exception("impuesto1_factor_iva no puede ser un valor nulo.");
 					if (Tabla.Rows[i]["impuesto1_factor_iva"] == DBNull.Value) Tabla.Rows[i]["impuesto1_factor_iva"] = 0;
 					else c.impuesto1_factor_iva = Convert.ToDecimal(Tabla.Rows[i]["impuesto1_factor_iva"]);
 					if (Tabla.Rows[i]["especifico1_incluir"] == DBNull.Value) throw new Exception("especifico1_incluir no puede ser un valor nulo.");
@@ -242,12 +242,12 @@ namespace Welravel
 					c.impuesto2_codigo_otro = Convert.ToString(Tabla.Rows[i]["impuesto2_codigo_otro"]).Trim();
 					if (c.impuesto2_codigo.Length == 2)
 					{
-						if (Tabla.Rows[i]["impuesto2_codigo_tarifa"] == DBNull.Value && (impuesto2_codigo == "01" || impuesto2_codigo == "07")) throw new Exception("impuesto2_codigo_tarifa no puede ser un valor nulo.");
+						if (Tabla.Rows[i]["impuesto2_codigo_tarifa"] == DBNull.Value && (c.impuesto2_codigo == "01" || c.impuesto2_codigo == "07")) throw new Exception("impuesto2_codigo_tarifa no puede ser un valor nulo.");
 						c.impuesto2_codigo_tarifa = Convert.ToString(Tabla.Rows[i]["impuesto2_codigo_tarifa"]).Trim();
-						if (Tabla.Rows[i]["impuesto2_tarifa"] == DBNull.Value && impuesto2_codigo != "08") throw new Exception("impuesto2_tarifa no puede ser un valor nulo.");
+						if (Tabla.Rows[i]["impuesto2_tarifa"] == DBNull.Value && c.impuesto2_codigo != "08") throw new Exception("impuesto2_tarifa no puede ser un valor nulo.");
 						if (Tabla.Rows[i]["impuesto2_tarifa"] == DBNull.Value) c.impuesto2_tarifa = 0;
 						else c.impuesto2_tarifa = Convert.ToDecimal(Tabla.Rows[i]["impuesto2_tarifa"]);
-						if (Tabla.Rows[i]["impuesto2_factor_iva"] == DBNull.Value && impuesto2_codigo == "08") throw new Exception("impuesto2_factor_iva no puede ser un valor nulo.");
+						if (Tabla.Rows[i]["impuesto2_factor_iva"] == DBNull.Value && c.impuesto2_codigo == "08") throw new Exception("impuesto2_factor_iva no puede ser un valor nulo.");
 						if (Tabla.Rows[i]["impuesto2_factor_iva"] == DBNull.Value) Tabla.Rows[i]["impuesto2_factor_iva"] = 0;
 						else c.impuesto2_factor_iva = Convert.ToDecimal(Tabla.Rows[i]["impuesto2_factor_iva"]);
 						if (Tabla.Rows[i]["especifico2_incluir"] == DBNull.Value) throw new Exception("especifico2_incluir no puede ser un valor nulo.");
