@@ -39,12 +39,7 @@ namespace EnvioWebService.Tests
                 "receptor_ubicacion_incluir", 0, "condicion_venta", "01", "moneda", "CRC", "tipo_cambio", 1,
                 "tipo_medio_pago1", "01", "total_medio_pago1", 2260, "ref_tipo_doc", "", "fecha_insercion", DateTime.Now.AddMinutes(-10),
             };
-            for (int i = 0; i < extra.Length; i += 2)
-            {
-                int j = Array.IndexOf(columnas, extra[i]);
-                columnas = j >= 0 ? columnas.Select((v, k) => k == j + 1 ? extra[i + 1] : v).ToArray() : columnas.Concat(new[] { extra[i], extra[i + 1] }).ToArray();
-            }
-            return BaseDatos.Insertar("encabezado", columnas);
+            return BaseDatos.Insertar("encabezado", Combinar(columnas, extra));
         }
 
         /// <summary>
@@ -59,13 +54,23 @@ namespace EnvioWebService.Tests
                 "impuesto1_codigo", "01", "impuesto1_codigo_tarifa", "08", "impuesto1_tarifa", 13, "impuesto1_monto", 130,
                 "impuesto_neto", 130, "monto_total_linea", 1130,
             };
-            foreach (var par in Enumerable.Range(0, extra.Length / 2))
+            BaseDatos.Insertar("linea", Combinar(columnas, extra));
+        }
+
+        /// <summary>
+        /// The column and value pairs, with those of extra replacing or added to them.
+        /// </summary>
+        private static object[] Combinar(object[] columnas, object[] extra)
+        {
+            for (int i = 0; i < extra.Length; i += 2)
             {
-                int j = Array.IndexOf(columnas, extra[2 * par]);
-                if (j >= 0) columnas[j + 1] = extra[2 * par + 1];
-                else columnas = columnas.Concat(new[] { extra[2 * par], extra[2 * par + 1] }).ToArray();
+                int j = -1;
+                for (int k = 0; k < columnas.Length; k += 2)
+                    if (Equals(columnas[k], extra[i])) j = k;
+                if (j >= 0) columnas[j + 1] = extra[i + 1];
+                else columnas = columnas.Concat(new[] { extra[i], extra[i + 1] }).ToArray();
             }
-            BaseDatos.Insertar("linea", columnas);
+            return columnas;
         }
 
         private static DataRow Fila(string tabla, int id)
