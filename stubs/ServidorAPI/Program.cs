@@ -26,6 +26,12 @@ namespace ServidorAPI
             { "10", "ReciboElectronicoPago" },
         };
 
+        // Digits of a receptor's identification number by its type.
+        static readonly Dictionary<string, int[]> LargosIdentificacion = new Dictionary<string, int[]>
+        {
+            { "01", new[] { 9 } }, { "02", new[] { 10 } }, { "03", new[] { 11, 12 } }, { "04", new[] { 10 } },
+        };
+
         static string carpeta;
         static string recibidos;
         static JObject datos;
@@ -67,7 +73,7 @@ namespace ServidorAPI
                     string mensaje = Encoding.UTF8.GetString(Convert.FromBase64String((string)peticion["Mensaje"]));
                     File.AppendAllText(Path.Combine(carpeta, "RegistrarError.log"), DateTime.Now.ToString("s") + "\t" + peticion["Cedula"] + "\t" +
                         peticion["Nombre"] + "\t" + peticion["Sucursal"] + "\t" + mensaje.Replace("\n", " ") + "\n");
-                    ResponderJson(contexto, new JObject { ["Codigo"] = "0", ["Mensaje"] = "Registrado" });
+                    ResponderJson(contexto, Resultado("0", "Registrado"));
                     return;
                 }
                 if (string.IsNullOrWhiteSpace((string)peticion["EmailUsuario"]) || string.IsNullOrWhiteSpace((string)peticion["PassUsuario"]))
@@ -158,13 +164,9 @@ namespace ServidorAPI
             {
                 string tipoId = (string)identificacion.Element("Tipo") ?? "";
                 string numero = (string)identificacion.Element("Numero") ?? "";
-                Dictionary<string, int[]> largos = new Dictionary<string, int[]>
-                {
-                    { "01", new[] { 9 } }, { "02", new[] { 10 } }, { "03", new[] { 11, 12 } }, { "04", new[] { 10 } },
-                };
-                if (largos.ContainsKey(tipoId) && !largos[tipoId].Contains(numero.Length))
+                if (LargosIdentificacion.ContainsKey(tipoId) && !LargosIdentificacion[tipoId].Contains(numero.Length))
                     return Resultado("2", "El número de identificación del receptor en el documento xml es de tipo " + tipoId +
-                        " y debe tener " + string.Join(" o ", largos[tipoId]) + " dígitos; tiene " + numero.Length + ".");
+                        " y debe tener " + string.Join(" o ", LargosIdentificacion[tipoId]) + " dígitos; tiene " + numero.Length + ".");
             }
 
             documento.Save(Path.Combine(recibidos, clave + ".xml"));
