@@ -37,14 +37,25 @@ namespace EnvioWebService.Tests
                 puntoVenta.Ejecutar("INSERT INTO TABLA250 (FACTURA, SERIE, SERIE2, CODIGO, FECHACREA, HORA, EFECTIVO, MONTO) VALUES (101, 'CON', 'CON', 0, '2025-11-05', '10:15:30', 1130, 1130)");
                 puntoVenta.Ejecutar("INSERT INTO TABLA103 (FACTURA, SERIE, CODIGO, ARTICULO, CABYS, FAMILIA, CANTIDAD, PVENTA, DESCUENTO, CODIMPU, TARIFA, IMPUESTO, BASE) " +
                     "VALUES (101, 'CON', 'P1', 'Arroz', '2820799990000', 1, 2, 500, 0, 1, 8, 13, 100)");
+                puntoVenta.Ejecutar("INSERT INTO tabla301 (CODIGO, NOMBRE, RAZON, TIPOCED, CEDULA, ACTIVIDAD, PROVIN, CANTON, DISTRITO, DIRECCION, TELEFONO, EMAIL) " +
+                    "VALUES (5, 'Finca', 'María Solís', '1', '204560789', '11101', '2', '01', '01', 'Alajuela', '', '')");
+                puntoVenta.Ejecutar("INSERT INTO TABLA350 (FACTURA, SERIE, SERIE2, SIMPLI, CODIGO, CONSECUTIV, FECHACREA, MONTOFAC) VALUES (501, 'CON', 'CON', '1', 5, '1', '2025-11-05', 3000)");
+                puntoVenta.Ejecutar("INSERT INTO TABLA313 (FACTURA, PROVEDOR, SERIE1, CODIGO, ARTICULO, NOMBRE, CABYS, CANTIDAD, PCOSTO, DESCUENTO, CODIMPU, TARIFA, IMPUESTO, BASE) " +
+                    "VALUES (501, 5, 'CON', 'L1', 'Leche', 'Leche', '0111100000100', 3, 1000, 0, 1, 1, 0, 100)");
 
                 PasoDelTemporizador();
 
-                DataRow factura = BaseDatos.Consultar("SELECT * FROM encabezado").Rows.Cast<DataRow>().Single();
-                Assert.Equal("1", factura["estado_envio"]);
-                Assert.Equal("1", factura["estado_hacienda"]);
-                Assert.NotNull(servidor.Documento((string)factura["clave"]));
+                DataTable documentos = BaseDatos.Consultar("SELECT * FROM encabezado ORDER BY tipo_documento");
+                Assert.Equal(2, documentos.Rows.Count);
+                foreach (DataRow documento in documentos.Rows)
+                {
+                    Assert.Equal("1", documento["estado_envio"]);
+                    Assert.Equal("1", documento["estado_hacienda"]);
+                    Assert.NotNull(servidor.Documento((string)documento["clave"]));
+                }
+                Assert.Equal("FacturaElectronicaCompra", servidor.Documento((string)documentos.Rows[1]["clave"]).Name.LocalName);
                 Assert.Equal("TERMINADO", puntoVenta.Consultar("SELECT TRIBUTA FROM TABLA250").Rows[0]["TRIBUTA"]);
+                Assert.Equal("TERMINADO", puntoVenta.Consultar("SELECT TRIBUTA FROM TABLA350").Rows[0]["TRIBUTA"]);
             }
         }
 

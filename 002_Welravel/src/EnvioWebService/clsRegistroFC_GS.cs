@@ -219,7 +219,7 @@ namespace EnvioWebService
                             //*INFORMACION PARA LLENADO DE TABLAS CON PARAMETROS EN DURO*/
                             registro.usuario = "usuario@facturacion.example";
                             registro.password = "<PASSWORD>";
-                            registro.proveedor_sistemas = "<PROVEEDOR_SISTEMAS_ID>";
+                            registro.proveedor_sistemas = "0000000000";
                             registro.clave = "506";
                             registro.clave += fechas;
 
