@@ -63,15 +63,20 @@ namespace Desinstalador
                         }
                     }
                     // Gives the killed processes five seconds to exit and release file handles; a
-                    // file still locked makes the recursive delete throw, which the catch below
-                    // swallows.
+                    // file still locked makes the recursive delete throw, and the catch below
+                    // tells the user.
                     Thread.Sleep(5000);
+                    // The uninstaller runs from inside the folder it deletes: a running program
+                    // can't be deleted but can be moved, so it moves itself and its working
+                    // folder to the temporary folder first.
+                    Environment.CurrentDirectory = Path.GetTempPath();
+                    File.Move(Application.ExecutablePath, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(Application.ExecutablePath)));
                     Directory.Delete(ruta_app, true);
                 }
             }
             catch(Exception ex)
             {
-                
+                MessageBox.Show("Error: " + ex.Message);
             }
         }
 
@@ -79,10 +84,15 @@ namespace Desinstalador
         {
             String ruta_app = Application.StartupPath;
             // Cuts the path at the first "\Version", so the uninstaller must run from a folder
-            // under that segment; if it is absent, IndexOf returns -1 and Remove throws.
-            ruta_app = ruta_app.Remove(ruta_app.IndexOf("\\Version"));
+            // under that segment; if it is absent, nothing is deleted.
+            if (ruta_app.IndexOf("\\Version") >= 0)
+            {
+                ruta_app = ruta_app.Remove(ruta_app.IndexOf("\\Version"));
 
-            DesinstalarApp(ruta_app);
+                DesinstalarApp(ruta_app);
+            }
+            else
+                MessageBox.Show("Error: " + ruta_app + " no está en una carpeta \\Version.");
             Close();
             
         }
