@@ -185,6 +185,7 @@ CREATE TABLE IF NOT EXISTS linea_surtido (
   `impuesto1_codigo_otro` VARCHAR(255) NULL,
   `impuesto1_codigo_tarifa` VARCHAR(255) NULL,
   `impuesto1_tarifa` DECIMAL(18,5) NULL DEFAULT 0,
+  `especifico1_incluir` INT NULL DEFAULT 0,
   `especifico1_cantidad_unidad_medida` DECIMAL(18,5) NULL DEFAULT 0,
   `especifico1_porcentaje` DECIMAL(18,5) NULL DEFAULT 0,
   `especifico1_proporcion` DECIMAL(18,5) NULL DEFAULT 0,
@@ -195,6 +196,7 @@ CREATE TABLE IF NOT EXISTS linea_surtido (
   `impuesto2_codigo_otro` VARCHAR(255) NULL,
   `impuesto2_codigo_tarifa` VARCHAR(255) NULL,
   `impuesto2_tarifa` DECIMAL(18,5) NULL DEFAULT 0,
+  `especifico2_incluir` INT NULL DEFAULT 0,
   `especifico2_cantidad_unidad_medida` DECIMAL(18,5) NULL DEFAULT 0,
   `especifico2_porcentaje` DECIMAL(18,5) NULL DEFAULT 0,
   `especifico2_proporcion` DECIMAL(18,5) NULL DEFAULT 0,
@@ -203,6 +205,9 @@ CREATE TABLE IF NOT EXISTS linea_surtido (
   `impuesto2_monto` DECIMAL(18,5) NULL DEFAULT 0,
   KEY (id_encabezado)
 );
+-- The include flags of the specific taxes, for a table made before they were read.
+ALTER TABLE linea_surtido ADD COLUMN IF NOT EXISTS `especifico1_incluir` INT NULL DEFAULT 0 AFTER `impuesto1_tarifa`;
+ALTER TABLE linea_surtido ADD COLUMN IF NOT EXISTS `especifico2_incluir` INT NULL DEFAULT 0 AFTER `impuesto2_tarifa`;
 
 CREATE TABLE IF NOT EXISTS otros_cargos (
   id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,

@@ -30,7 +30,7 @@ namespace EnvioWebService.Tests
         public static int Encabezado(string tipo, int numero, params object[] extra)
         {
             object[] columnas = {
-                "_44", 1, "usuario", "usuario@proveedor.example", "password", "clave-secreta", "proveedor_sistemas", "3101000000",
+                "_44", 1, "usuario", "usuario@proveedor.example", "password", "clave'secreta", "proveedor_sistemas", "3101000000",
                 "clave", Clave(tipo, numero), "codigo_actividad_emisor", "052301", "tipo_documento", tipo, "fecha", DateTime.Now,
                 "consecutivo_completo", Clave(tipo, numero).Substring(21, 20), "emisor_nombre", "Comercial Ejemplo SA", "emisor_tipo", "02",
                 "emisor_identificacion", "3101999999", "emisor_provincia", "1", "emisor_canton", "01", "emisor_distrito", "01",
@@ -89,16 +89,24 @@ namespace EnvioWebService.Tests
             BaseDatos.Insertar("linea_surtido", "id_encabezado", factura, "numero_linea", 1, "codigo_cabys", "2820799990000", "cantidad", 2,
                 "unidad_medida", "Unid", "detalle", "Parte del combo", "precio_unitario", 250, "monto_total", 500, "subtotal", 500,
                 "base_imponible", 500, "impuesto1_codigo", "01", "impuesto1_codigo_tarifa", "08", "impuesto1_tarifa", 13, "impuesto1_monto", 65);
+            // A part with specific taxes on both of its taxes.
+            BaseDatos.Insertar("linea_surtido", "id_encabezado", factura, "numero_linea", 1, "codigo_cabys", "2820799990000", "cantidad", 1,
+                "unidad_medida", "Unid", "detalle", "Bebida del combo", "precio_unitario", 500, "monto_total", 500, "subtotal", 500,
+                "base_imponible", 500, "impuesto1_codigo", "04", "impuesto1_tarifa", 10, "especifico1_incluir", 1, "especifico1_cantidad_unidad_medida", 1,
+                "especifico1_impuesto_unidad", 25, "impuesto1_monto", 25, "impuesto2_codigo", "05", "impuesto2_tarifa", 10, "especifico2_incluir", 1,
+                "especifico2_cantidad_unidad_medida", 2, "especifico2_impuesto_unidad", 15, "impuesto2_monto", 30);
             BaseDatos.Insertar("otros_cargos", "id_encabezado", factura, "tipo_documento", "06", "tipo_identificacion", "02",
                 "identificacion_tercero", "3101123456", "nombre_tercero", "Entregas SA", "detalle", "Servicio de entrega", "porcentaje", 10, "monto", 100);
             int tiquete = Encabezado("04", 2, "receptor_incluir", 0);
             Linea(tiquete, 1);
             int nota = Encabezado("03", 3, "ref_tipo_doc", "01", "ref_clave", Clave("01", 1), "ref_fecha", DateTime.Today, "ref_codigo", "01", "ref_razon", "Devolución");
             Linea(nota, 1);
+            int compra = Encabezado("08", 4, "emisor_direccion_extranjero", "1200 Brickell Ave, Miami");
+            Linea(compra, 1);
 
             Core.EnviarWebApi();
 
-            foreach (int id in new[] { factura, tiquete, nota })
+            foreach (int id in new[] { factura, tiquete, nota, compra })
             {
                 DataRow fila = Fila("encabezado", id);
                 Assert.Equal("1", fila["estado_envio"]);
@@ -114,11 +122,15 @@ namespace EnvioWebService.Tests
                 "DetalleSurtido", "PrecioUnitario", "MontoTotal", "Descuento", "SubTotal", "BaseImponible", "Impuesto", "ImpuestoAsumidoEmisorFabrica",
                 "ImpuestoNeto", "MontoTotalLinea" }, servidor.Hijos(lineas[0]));
             Assert.Equal("Parte del combo", (string)lineas[0].Element("DetalleSurtido").Element("LineaDetalleSurtido").Element("DetalleSurtido"));
+            XElement[] especificos = lineas[0].Element("DetalleSurtido").Elements("LineaDetalleSurtido").Last().Elements("ImpuestoSurtido")
+                .Select(i => i.Element("DatosImpuestoEspecificoSurtido")).ToArray();
+            Assert.Equal(new[] { "25", "15" }, especificos.Select(e => ((decimal)e.Element("ImpuestoUnidadSurtido")).ToString("0")).ToArray());
             Assert.Equal("AL-00012345-25", (string)lineas[1].Element("Impuesto").Element("Exoneracion").Element("NumeroDocumento"));
             Assert.Equal("Entregas SA", (string)documento.Element("OtrosCargos").Element("NombreTercero"));
             Assert.Equal("TiqueteElectronico", servidor.Documento(Clave("04", 2)).Name.LocalName);
             XElement referencia = servidor.Documento(Clave("03", 3)).Element("InformacionReferencia");
             Assert.Equal(Clave("01", 1), (string)referencia.Element("Numero"));
+            Assert.Equal("1200 Brickell Ave, Miami", (string)servidor.Documento(Clave("08", 4)).Element("Emisor").Element("OtrasSenasExtranjero"));
         }
 
         [Fact]
@@ -181,6 +193,21 @@ namespace EnvioWebService.Tests
         }
 
         [Fact]
+        public void SiLaCargaFallaElErrorLlegaAQuienLlama()
+        {
+            BaseDatos.Ejecutar("RENAME TABLE encabezado TO encabezado_aparte, recibo_encabezado TO recibo_encabezado_aparte");
+            try
+            {
+                Assert.Contains("encabezado", Assert.Throws<MySql.Data.MySqlClient.MySqlException>(() => Core.EnviarWebApi()).Message);
+                Assert.Contains("recibo_encabezado", Assert.Throws<MySql.Data.MySqlClient.MySqlException>(() => Core.EnviarWebApiRecibos()).Message);
+            }
+            finally
+            {
+                BaseDatos.Ejecutar("RENAME TABLE encabezado_aparte TO encabezado, recibo_encabezado_aparte TO recibo_encabezado");
+            }
+        }
+
+        [Fact]
         public void UnErrorDeCargaSeGuardaSinEnviar()
         {
             int encabezado = Encabezado("01", 1, "ref_codigo", "99");
@@ -206,11 +233,11 @@ namespace EnvioWebService.Tests
         [Fact]
         public void LosRecibosSeEnvianYSeConsultaSuEstado()
         {
-            int recibo = BaseDatos.Insertar("recibo_encabezado", "_44", 1, "usuario", "usuario@proveedor.example", "password", "clave-secreta",
+            int recibo = BaseDatos.Insertar("recibo_encabezado", "_44", 1, "usuario", "usuario@proveedor.example", "password", "clave'secreta",
                 "proveedor_sistemas", "3101000000", "clave", Clave("10", 1), "fecha", DateTime.Now, "consecutivo_completo", Clave("10", 1).Substring(21, 20),
                 "emisor_nombre", "Comercial Ejemplo SA", "emisor_tipo", "02", "emisor_identificacion", "3101999999", "emisor_email1", "ventas@ejemplo.example",
                 "receptor_nombre", "Juan Pérez Mora", "receptor_tipo", "01", "receptor_identificacion", "109870654", "condicion_venta", "01",
-                "moneda", "CRC", "tipo_cambio", 1, "tipo_medio_pago1", "01", "total_medio_pago1", 1130,
+                "receptor_email", "juan@correo.example y otros", "moneda", "CRC", "tipo_cambio", 1, "tipo_medio_pago1", "01", "total_medio_pago1", 1130,
                 "ref_tipo_doc", "01", "ref_clave", Clave("01", 1), "ref_fecha", DateTime.Today, "ref_codigo", "01", "ref_razon", "Pago");
             BaseDatos.Insertar("recibo_linea", "id_encabezado", recibo, "numero_linea", 1, "servicio", 1, "detalle", "Abono a factura",
                 "monto_total", 1000, "subtotal", 1000, "impuesto1_codigo", "01", "impuesto1_codigo_tarifa", "08", "impuesto1_tarifa", 13,
@@ -230,6 +257,8 @@ namespace EnvioWebService.Tests
             Assert.Equal("1", fila["estado_hacienda"]);
             Assert.Equal("Aceptado", fila["mensaje_hacienda"]);
             Assert.Equal("Abono a factura", (string)servidor.Documento(Clave("10", 1)).Element("DetalleServicio").Element("LineaDetalle").Element("Detalle"));
+            // An address with other text around it is not one address: the receptor goes without it.
+            Assert.Null(servidor.Documento(Clave("10", 1)).Element("Receptor").Element("CorreoElectronico"));
         }
 
         [Fact]

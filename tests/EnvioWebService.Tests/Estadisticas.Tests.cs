@@ -31,5 +31,23 @@ namespace EnvioWebService.Tests
                 Assert.Equal("3", Texto(ventana, "txtTotalEnviado2018"));
             }
         }
+
+        [Fact]
+        public void SiLasCifrasFallanLaVentanaSeAbreYSeCierraTrasElMensaje()
+        {
+            BaseDatos.Ejecutar("RENAME TABLE encabezado TO encabezado_aparte");
+            try
+            {
+                frmEstadisticas ventana = null;
+                // The window is made and shown as the start does; the message comes once it loads.
+                InicioTests.ResponderMensajes(() => { ventana = new frmEstadisticas(); ventana.Show(); });
+                Assert.False(ventana.Visible);
+                ventana.Dispose();
+            }
+            finally
+            {
+                BaseDatos.Ejecutar("RENAME TABLE encabezado_aparte TO encabezado");
+            }
+        }
     }
 }

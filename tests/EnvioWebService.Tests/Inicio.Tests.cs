@@ -12,9 +12,9 @@ namespace EnvioWebService.Tests
     public class InicioTests : PruebaBaseDatos
     {
         /// <summary>
-        /// One timer step with a user answering every message box the step shows.
+        /// Runs accion with a user answering every message box it shows.
         /// </summary>
-        private static void PasoDelTemporizador()
+        internal static void ResponderMensajes(Action accion)
         {
             using (Timer usuario = new Timer { Interval = 200 })
             {
@@ -24,8 +24,16 @@ namespace EnvioWebService.Tests
                         ventana.Close();
                 };
                 usuario.Start();
-                Program.EjecutarCiclo();
+                accion();
             }
+        }
+
+        /// <summary>
+        /// One timer step with a user answering every message box the step shows.
+        /// </summary>
+        private static void PasoDelTemporizador()
+        {
+            ResponderMensajes(Program.EjecutarCiclo);
         }
 
         [Fact]

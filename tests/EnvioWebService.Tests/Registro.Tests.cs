@@ -1,6 +1,8 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace EnvioWebService.Tests
@@ -64,10 +66,13 @@ namespace EnvioWebService.Tests
             Venta(105, "CON", 77, "2025-11-10");
             puntoVenta.Ejecutar("UPDATE TABLA250 SET EFECTIVO = 1000, SINPE = 1260 WHERE FACTURA = 105");
             Detalle(105, "CON", "Sal", 1, 2000);
+            Venta(106, "CON", 15, "2025-11-10");
+            puntoVenta.Ejecutar("UPDATE TABLA250 SET MONEDA = 1, TCAMBIO = 520.75 WHERE FACTURA = 106");
+            Detalle(106, "CON", "Aceite", 1, 2000);
 
             new clsRegistroGS().ObtenerEncabezadosPendientesGS();
 
-            Assert.Equal(6, BaseDatos.Consultar("SELECT * FROM encabezado").Rows.Count);
+            Assert.Equal(7, BaseDatos.Consultar("SELECT * FROM encabezado").Rows.Count);
             Assert.All(puntoVenta.Consultar("SELECT TRIBUTA FROM TABLA250").Rows.Cast<DataRow>(), r => Assert.Equal("TERMINADO", r["TRIBUTA"]));
 
             // Key: 506, ddMMyy, issuer id in 12 digits, consecutive (branch, terminal, type, number), 1, 99999999.
@@ -106,6 +111,9 @@ namespace EnvioWebService.Tests
                 new[] { dos_medios["tipo_medio_pago1"], dos_medios["total_medio_pago1"], dos_medios["tipo_medio_pago2"], dos_medios["total_medio_pago2"] });
             // A customer code that tabla201 lacks leaves the receptor out.
             Assert.Equal("0", dos_medios["receptor_incluir"].ToString());
+            // A dollar sale keeps the exchange rate with its decimals.
+            DataRow dolares = Encabezado("00100001010000000106");
+            Assert.Equal(new object[] { "USD", 520.75m }, new[] { dolares["moneda"], dolares["tipo_cambio"] });
 
             // The credit note is numbered by NUMNOTA and refers to the invoice's key and date.
             DataRow nota = Encabezado("00100001030000000007");
@@ -164,20 +172,50 @@ namespace EnvioWebService.Tests
         {
             Venta(101, "CON", 15, "2025-11-05");
             Detalle(101, "CON", "Arroz", 2, 500);
+            Detalle(101, "CON", "Frijoles", 1, 1000);
             new clsRegistroGS().ObtenerEncabezadosPendientesGS();
 
-            // The row comes back pending, once with its lines stored and once without them.
+            // The row comes back pending with its lines stored, with only its first line (a run
+            // that failed partway), and without them.
             puntoVenta.Ejecutar("UPDATE TABLA250 SET TRIBUTA = NULL");
             new clsRegistroGS().ObtenerEncabezadosPendientesGS();
             Assert.Equal(1, BaseDatos.Consultar("SELECT * FROM encabezado").Rows.Count);
-            Assert.Equal(1, BaseDatos.Consultar("SELECT * FROM linea").Rows.Count);
+            Assert.Equal(2, BaseDatos.Consultar("SELECT * FROM linea").Rows.Count);
+
+            BaseDatos.Ejecutar("DELETE FROM linea WHERE numero_linea = 2");
+            puntoVenta.Ejecutar("UPDATE TABLA250 SET TRIBUTA = NULL");
+            new clsRegistroGS().ObtenerEncabezadosPendientesGS();
+            Assert.Equal(new object[] { "Arroz", "Frijoles" }, BaseDatos.Consultar("SELECT detalle FROM linea ORDER BY numero_linea").Rows.Cast<DataRow>().Select(r => r["detalle"]).ToArray());
 
             BaseDatos.Ejecutar("DELETE FROM linea");
             puntoVenta.Ejecutar("UPDATE TABLA250 SET TRIBUTA = NULL");
             new clsRegistroGS().ObtenerEncabezadosPendientesGS();
             Assert.Equal(1, BaseDatos.Consultar("SELECT * FROM encabezado").Rows.Count);
-            Assert.Equal("Arroz", BaseDatos.Consultar("SELECT detalle FROM linea").Rows.Cast<DataRow>().Single()["detalle"]);
+            Assert.Equal(2, BaseDatos.Consultar("SELECT detalle FROM linea").Rows.Count);
             Assert.Equal("TERMINADO", puntoVenta.Consultar("SELECT TRIBUTA FROM TABLA250").Rows[0]["TRIBUTA"]);
+        }
+
+        [Fact]
+        public void ConComaDecimalYDiaPrimeroLasVentasSeRegistranConSusDecimales()
+        {
+            Venta(101, "CON", 15, "2025-11-05");
+            Detalle(101, "CON", "Arroz", 2, 500);
+            Venta(104, "CON", 15, "2025-11-10");
+            CultureInfo cultura = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("es-CR");
+            try
+            {
+                new clsRegistroGS().ObtenerEncabezadosPendientesGS();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = cultura;
+            }
+
+            Assert.All(puntoVenta.Consultar("SELECT TRIBUTA FROM TABLA250").Rows.Cast<DataRow>(), r => Assert.Equal("TERMINADO", r["TRIBUTA"]));
+            Assert.Equal(2, BaseDatos.Consultar("SELECT * FROM linea").Rows.Count);
+            // The line of a document without detail is the subtotal without its 13 % tax: 2000 / 1.13.
+            Assert.Equal(1769.91150m, BaseDatos.Consultar("SELECT precio_unitario FROM linea WHERE detalle = 'Nota'").Rows[0]["precio_unitario"]);
         }
 
         [Fact]
@@ -187,13 +225,20 @@ namespace EnvioWebService.Tests
             Venta(102, "CON", 15, "2025-11-05");
             Detalle(101, "CON", "Arroz", 2, 500);
             Detalle(102, "CON", "Arroz", 2, 500);
+            // A ticket with the same number, and a credit note numbered 102 that refers to invoice 101.
+            Venta(102, "TIQ", 0, "2025-11-05");
+            Detalle(102, "TIQ", "Café", 1, 2000);
+            Venta(101, "NCC", 15, "2025-11-10");
+            puntoVenta.Ejecutar("UPDATE TABLA250 SET NUMNOTA = 102 WHERE SERIE = 'NCC'");
+            Detalle(102, "NCC", "Arroz", 1, 500);
             new clsRegistroGS().ObtenerEncabezadosPendientesGS();
 
             new clsDataBase().actualizarEstadoHacienda(1, Convert.ToInt32(Encabezado("00100001010000000102")["id"]));
+            new clsDataBase().actualizarEstadoHacienda(3, Convert.ToInt32(Encabezado("00100001030000000102")["id"]));
 
-            DataTable filas = puntoVenta.Consultar("SELECT FACTURA, HACIENDA FROM TABLA250 ORDER BY FACTURA");
-            Assert.Equal(DBNull.Value, filas.Rows[0]["HACIENDA"]);
-            Assert.Equal(1m, filas.Rows[1]["HACIENDA"]);
+            DataTable filas = puntoVenta.Consultar("SELECT SERIE || FACTURA AS documento, HACIENDA FROM TABLA250 ORDER BY documento");
+            Assert.Equal(new object[] { "CON101", DBNull.Value, "CON102", 1m, "NCC101", 3m, "TIQ102", DBNull.Value },
+                filas.Rows.Cast<DataRow>().SelectMany(r => new[] { r["documento"], r["HACIENDA"] }).ToArray());
         }
 
         [Fact]
@@ -206,10 +251,14 @@ namespace EnvioWebService.Tests
                 puntoVenta.Ejecutar("INSERT INTO TABLA350 (FACTURA, SERIE, SERIE2, SIMPLI, CODIGO, CONSECUTIV, FECHACREA, MONTOFAC) " +
                     "VALUES (" + factura + ", 'CON', 'CON', '1', 5, '" + (factura - 500) + "', '2025-11-05', 3000)");
                 puntoVenta.Ejecutar("INSERT INTO TABLA313 (FACTURA, PROVEDOR, SERIE1, CODIGO, ARTICULO, NOMBRE, CABYS, CANTIDAD, PCOSTO, DESCUENTO, CODIMPU, TARIFA, IMPUESTO, BASE) " +
-                    "VALUES (" + factura + ", 5, 'CON', 'L1', 'Leche', 'Leche', '0111100000100', 3, 1000, 0, 1, 1, 0, 100)");
+                    "VALUES (" + factura + ", 5, 'CON', 'L''1', 'Leche', 'Leche D''Ana', '0111100000100', 3, 1000, 0, 1, 1, 0, 100)");
             }
+            // Invoice 502 is exonerated under a document of an earlier date.
+            puntoVenta.Ejecutar("UPDATE TABLA350 SET INCLUIREXO = 1, TIPODOCEX = 4, NUMDOC = 'AL-1', EXONERAPOR = 100, FECHAEXO = '2025-09-15' WHERE FACTURA = 502");
+            // Another supplier's invoice with the same number is not a simplified one: it is skipped.
+            puntoVenta.Ejecutar("INSERT INTO TABLA350 (FACTURA, SERIE, SERIE2, SIMPLI, CODIGO, CONSECUTIV, FECHACREA, MONTOFAC) VALUES (501, 'CON', 'CON', '0', 6, '9', '2025-11-05', 3000)");
 
-            new clsRegistroFC_GS().ObtenerFacturaComprasPendientesGS();
+            InicioTests.ResponderMensajes(new clsRegistroFC_GS().ObtenerFacturaComprasPendientesGS);
 
             DataTable compras = BaseDatos.Consultar("SELECT * FROM encabezado ORDER BY consecutivo_completo");
             Assert.Equal(2, compras.Rows.Count);
@@ -219,7 +268,18 @@ namespace EnvioWebService.Tests
             Assert.Equal("Comercial Ejemplo SA", compras.Rows[0]["receptor_nombre"]);
             Assert.Equal(2, BaseDatos.Consultar("SELECT * FROM linea").Rows.Count);
             Assert.Equal("Leche", BaseDatos.Consultar("SELECT detalle FROM linea").Rows[0]["detalle"]);
+            Assert.Equal("L'1", BaseDatos.Consultar("SELECT codigo_producto FROM linea").Rows[0]["codigo_producto"]);
             Assert.All(puntoVenta.Consultar("SELECT TRIBUTA FROM TABLA350").Rows.Cast<DataRow>(), r => Assert.Equal("TERMINADO", r["TRIBUTA"]));
+
+            // The exoneration carries its own date, also when the line is rebuilt on a later run.
+            for (int corrida = 0; corrida < 2; corrida++)
+            {
+                DataRow exonerada = BaseDatos.Consultar("SELECT * FROM linea WHERE exoneracion1_incluir = 1").Rows.Cast<DataRow>().Single();
+                Assert.Equal(new DateTime(2025, 9, 15), exonerada["exoneracion1_fecha_doc"]);
+                BaseDatos.Ejecutar("DELETE FROM linea WHERE id = " + exonerada["id"]);
+                puntoVenta.Ejecutar("UPDATE TABLA350 SET TRIBUTA = NULL WHERE FACTURA = 502");
+                InicioTests.ResponderMensajes(new clsRegistroFC_GS().ObtenerFacturaComprasPendientesGS);
+            }
         }
     }
 }

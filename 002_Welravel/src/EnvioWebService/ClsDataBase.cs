@@ -4,9 +4,11 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.Data;
+using System.Globalization;
 using System.Data.OleDb;
 using MySql.Data.MySqlClient;
 using RestSharp;
+using Newtonsoft.Json;
 using Ionic.Zip;
 
 
@@ -57,6 +59,10 @@ namespace EnvioWebService
             }
             catch (Exception e)
             {
+                // Only a refused password is retried with the next one; any other failure, such
+                // as a server that is down, goes to the caller.
+                if (!e.Message.Contains("Access denied for user 'root'@'localhost'"))
+                    throw;
                 try
                 {
                     if (e.Message.Contains("Access denied for user 'root'@'localhost'"))
@@ -76,6 +82,8 @@ namespace EnvioWebService
                         Conn.ConnectionString = CadenaConexion;
                         Conn.Open();
                     }
+                    else
+                        throw;
                 }
 
             }
@@ -597,6 +605,8 @@ namespace EnvioWebService
             {
                 RegistrarError("Error: " + e.Message + ", StackTrace:  " + e.StackTrace + ", SQL: " + consultaMysql);
                 MessageBox.Show(e.Message + ", StackTrace:  " + e.StackTrace);
+                // With no id the lines would go in under a header that does not exist.
+                throw;
             }
             finally
             {
@@ -676,14 +686,18 @@ namespace EnvioWebService
                 Conn.Close();
 
                 int numero = Convert.ToInt32(clave.Substring(31, 10));
+                // The document type in the key gives the series and the number column: notes are
+                // numbered by NUMNOTA, invoices and tickets by FACTURA.
+                string tipo = clave.Substring(29, 2);
+                string series = tipo == "02" ? "'NDE'" : tipo == "03" ? "'NCC', 'NCR', 'NCT'" : tipo == "04" ? "'TIQ'" : "'CON', 'CRE'";
 
+                OleDbCommand objCom = null;
+                OleDbConnection conn = new OleDbConnection();
                 try
                 {
-                    OleDbCommand objCom;
-                    OleDbConnection conn = new OleDbConnection();
                     conn.ConnectionString = ObtenerRutatbDF();
 
-                    objCom = new OleDbCommand("UPDATE TABLA250 SET HACIENDA = " + estado + " WHERE FACTURA = " + numero + "", conn);
+                    objCom = new OleDbCommand("UPDATE TABLA250 SET HACIENDA = " + estado + " WHERE " + (tipo == "02" || tipo == "03" ? "NUMNOTA" : "FACTURA") + " = " + numero + " AND SERIE IN (" + series + ")", conn);
                     objCom.Connection.Open();
                     objCom.ExecuteNonQuery();
 
@@ -693,6 +707,10 @@ namespace EnvioWebService
                 {
                     RegistrarError("Error: " + e.Message + ", StackTrace:  " + e.StackTrace + ", SQL: " + consultaMysql);
                     MessageBox.Show("Error: " + e.Message + ", StackTrace:  " + e.StackTrace);
+                }
+                finally
+                {
+                    CerrarConexionOleDb(conn, objCom);
                 }
             }
             catch (Exception e)
@@ -708,13 +726,13 @@ namespace EnvioWebService
 
         private decimal Truncate(decimal value, int length)
         {
-            string[] h = value.ToString().Split('.');
+            string[] h = value.ToString(CultureInfo.InvariantCulture).Split('.');
             if (h.Length < 2)
                 return value;
             if (h[1].Length >= length)
-                return Convert.ToDecimal(h[0] + "." + h[1].Substring(0, length));
+                return Convert.ToDecimal(h[0] + "." + h[1].Substring(0, length), CultureInfo.InvariantCulture);
             else
-                return Convert.ToDecimal(h[0] + "." + h[1].Substring(0, h[1].Length));
+                return Convert.ToDecimal(h[0] + "." + h[1].Substring(0, h[1].Length), CultureInfo.InvariantCulture);
         }
         public void registrarline(DataTable lineaNueva, int i, string clave)
         {
@@ -757,15 +775,15 @@ namespace EnvioWebService
             " value ( '" + id + "','" + MySqlHelper.EscapeString(clave ?? "") + "', '" + 1 + "', " +
             "'2820799990000','01', '01'," +
             "'9999999999', '" + 0 + "', '" + 1 + "', 'Unid', 'Nota', " +
-            "'" + subtotal + "','" + subtotal + "', '" + 0 + "', '', '" + subtotal + "', '" + subtotal + "', " +
-            "'01','08', '" + porc + "', '" + impuestos + "', '" + 0 + "', '','', '', '" + 0 + "', '" + 0 + "', '', '" + 0 + "', '" + 0 + "', '" + 0 + "', '" +
-            "','', '', '" + 0 + "', '" + 0 + "', '" + impuestos + "', '" + total + "')";
+            "'" + subtotal.ToString(CultureInfo.InvariantCulture) + "','" + subtotal.ToString(CultureInfo.InvariantCulture) + "', '" + 0 + "', '', '" + subtotal.ToString(CultureInfo.InvariantCulture) + "', '" + subtotal.ToString(CultureInfo.InvariantCulture) + "', " +
+            "'01','08', '" + porc + "', '" + impuestos.ToString(CultureInfo.InvariantCulture) + "', '" + 0 + "', '','', '', '" + 0 + "', '" + 0 + "', '', '" + 0 + "', '" + 0 + "', '" + 0 + "', '" +
+            "','', '', '" + 0 + "', '" + 0 + "', '" + impuestos.ToString(CultureInfo.InvariantCulture) + "', '" + total.ToString(CultureInfo.InvariantCulture) + "')";
 
 
             actualizarTablas(msg2);
         }
 
-        public void actualizarTablas(string consulta)
+        public void actualizarTablas(string consulta, params MySqlParameter[] parametros)
         {
             MySqlConnection Conn = null;
             MySqlCommand comm = null;
@@ -773,6 +791,7 @@ namespace EnvioWebService
             {
                 Conn = new MySqlConnection(connectionString);
                 comm = new MySqlCommand(consulta, Conn);
+                comm.Parameters.AddRange(parametros);
                 comm.CommandTimeout = 180;
                 AbrirConexion(Conn, comm);
 
@@ -839,9 +858,11 @@ namespace EnvioWebService
 
             try
             {
-                consultaMysql = "SELECT id_encabezado FROM linea WHERE id_encabezado='" + id + "'";
+                // The number of the last line stored under the header, or 0 when it has none.
+                consultaMysql = "SELECT IFNULL(MAX(numero_linea), 0) FROM linea WHERE id_encabezado=@id";
                 Conn = new MySqlConnection(connectionString);
                 comm = new MySqlCommand(consultaMysql, Conn);
+                comm.Parameters.AddWithValue("@id", id);
                 comm.CommandTimeout = 180;
                 AbrirConexion(Conn, comm);
 
@@ -905,7 +926,7 @@ namespace EnvioWebService
                             else
                             {
                                 int Factura = Convert.ToInt32(objdt.Rows[i]["factura"]);
-                                modificarEstado("UPDATE TABLA350 SET TRIBUTA ='TERMINADO' WHERE FACTURA =" + objdt.Rows[i]["FACTURA"] + "");
+                                modificarEstado("UPDATE TABLA350 SET TRIBUTA ='TERMINADO' WHERE FACTURA =" + objdt.Rows[i]["FACTURA"] + " AND CODIGO = " + objdt.Rows[i]["CODIGO"]);
                             }
                         }
                     }
@@ -918,7 +939,7 @@ namespace EnvioWebService
                         else
                         {
                             int Factura = Convert.ToInt32(objdt.Rows[i]["factura"]);
-                            modificarEstado("UPDATE TABLA350 SET TRIBUTA ='TERMINADO' WHERE FACTURA =" + objdt.Rows[i]["FACTURA"] + "");
+                            modificarEstado("UPDATE TABLA350 SET TRIBUTA ='TERMINADO' WHERE FACTURA =" + objdt.Rows[i]["FACTURA"] + " AND CODIGO = " + objdt.Rows[i]["CODIGO"]);
                         }
                     }
                 }
@@ -969,13 +990,15 @@ namespace EnvioWebService
 
                 MensajeError = Base64Encode(MensajeError);
 
-                string body = "{'EmailUsuario':'" + encabezado.Rows[0]["usuario"]
-                                       + "','PassUsuario':'" + encabezado.Rows[0]["password"]
-                                       + "', 'Cedula':'" + encabezado.Rows[0]["emisor_identificacion"]
-                                       + "', 'Nombre':'" + encabezado.Rows[0]["emisor_nombre"]
-                                       + "', 'Sucursal':'" + Convert.ToInt32(encabezado.Rows[0]["sucursal"])
-                                       + "', 'Mensaje':'" + MensajeError
-                                       + "'}";
+                string body = JsonConvert.SerializeObject(new
+                {
+                    EmailUsuario = Convert.ToString(encabezado.Rows[0]["usuario"]),
+                    PassUsuario = Convert.ToString(encabezado.Rows[0]["password"]),
+                    Cedula = Convert.ToString(encabezado.Rows[0]["emisor_identificacion"]),
+                    Nombre = Convert.ToString(encabezado.Rows[0]["emisor_nombre"]),
+                    Sucursal = Convert.ToString(Convert.ToInt32(encabezado.Rows[0]["sucursal"])),
+                    Mensaje = MensajeError
+                });
                 request.AddBody(body);
 
                 IRestResponse response = rClient.Execute(request);

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Globalization;
+using MySql.Data.MySqlClient;
 using System.Windows;
 
 namespace EnvioWebService
@@ -248,7 +249,7 @@ namespace EnvioWebService
                             }
 
                             var culture = new CultureInfo("hu-HU");
-                            string fechan = Convert.ToString(fact.Rows[f]["FECHACREA"]);
+                            string fechan = Convert.ToString(fact.Rows[f]["FECHACREA"], culture);
 
                             DateTime x = Convert.ToDateTime(fechan, culture);
                             registro.fecha = x;
@@ -478,8 +479,8 @@ namespace EnvioWebService
                                                         detalle.exoneracion1_numero_doc = Convert.ToString(fact.Rows[f]["NUMDOC"]);
                                                         detalle.exoneracion1_institucion = clave;
 
-                                                        string fechaexo = Convert.ToString(fact.Rows[f]["FECHAEXO"]);
-                                                        DateTime dateValue2 = Convert.ToDateTime(fechan, culture);
+                                                        string fechaexo = Convert.ToString(fact.Rows[f]["FECHAEXO"], culture);
+                                                        DateTime dateValue2 = Convert.ToDateTime(fechaexo, culture);
 
                                                         detalle.exoneracion1_fecha_doc = dateValue2;
                                                         detalle.exoneracion1_tarifa_exonerada = Convert.ToInt32(fact.Rows[f]["EXONERAPOR"]);
@@ -518,11 +519,13 @@ namespace EnvioWebService
 
 
                                             string precon =
-                                                 "INSERT INTO LINEA (`id_encabezado`, `clave`, `numero_linea`,`codigo_cabys`,`tipo_transaccion`, `tipo_cod_producto`,`codigo_producto`, `servicio`, `cantidad`, `unidad_medida`,`detalle`,`precio_unitario`, `monto_total`, `monto_descuento`, `naturaleza_descuento`,`subtotal`,`base_imponible`, `impuesto1_codigo`,impuesto1_codigo_tarifa, `impuesto1_tarifa`, `impuesto1_monto`, `exoneracion1_incluir`, `exoneracion1_tipo_doc`, `exoneracion1_numero_doc`, `exoneracion1_institucion`, `exoneracion1_fecha_doc`, `exoneracion1_monto_exoneracion`, `exoneracion1_tarifa_exonerada`, `impuesto2_codigo`,  `impuesto2_tarifa`, `impuesto2_monto`, `exoneracion2_incluir`, `exoneracion2_tipo_doc`, `exoneracion2_numero_doc`, `exoneracion2_institucion`, `exoneracion2_fecha_doc`, `exoneracion2_monto_exoneracion`, `exoneracion2_tarifa_exonerada`,`impuesto_neto`, `monto_total_linea`) VALUE ( '" + idEn + "','" + detalle.clave + "', '" + detalle.numero_linea + "', '" + detalle.codigo_cabys + "','01','" + detalle.tipo_cod_producto + "','" + detalle.codigo_producto + "', '" + detalle.servicio + "', '" + detalle.cantidad + "', '" + detalle.unidad_medida + "', '" + detalle.detalle.Replace("'", "") + "', '" + detalle.precio_unitario + "','" + detalle.monto_total + "', '" + detalle.monto_descuento + "', '" + detalle.naturaleza_descuento + "', '" + detalle.subtotal + "', '" + detalle.base_imponible + "', '" + detalle.impuesto1_codigo + "',  '" + detalle.impuesto1_codigo_tarifa + "','" + detalle.impuesto1_tarifa + "', '" + detalle.impuesto1_monto + "', '" + detalle.exoneracion1_incluir + "', '" + detalle.exoneracion1_tipo_doc + "','" + detalle.exoneracion1_numero_doc + "', '" + detalle.exoneracion1_institucion + "', '" + detalle.exoneracion1_fecha_doc + "', '" + detalle.exoneracion1_monto_exoneracion + "', '" + detalle.exoneracion1_tarifa_exonerada + "', '" + detalle.impuesto2_codigo + "', '" + detalle.impuesto2_tarifa + "', '" + detalle.impuesto2_monto + "', '" + detalle.exoneracion2_incluir + "', '" + detalle.exoneracion2_tipo_doc + "','" + detalle.exoneracion2_numero_doc + "', '" + detalle.exoneracion2_institucion + "', '" + detalle.exoneracion2_fecha_doc + "', '" + detalle.exoneracion2_monto_exoneracion + "', '" + detalle.exoneracion2_tarifa_exonerada + "','" + detalle.impuesto_neto + "', '" + detalle.monto_total_linea + "')";
+                                                 "INSERT INTO LINEA (`id_encabezado`, `clave`, `numero_linea`,`codigo_cabys`,`tipo_transaccion`, `tipo_cod_producto`,`codigo_producto`, `servicio`, `cantidad`, `unidad_medida`,`detalle`,`precio_unitario`, `monto_total`, `monto_descuento`, `naturaleza_descuento`,`subtotal`,`base_imponible`, `impuesto1_codigo`,impuesto1_codigo_tarifa, `impuesto1_tarifa`, `impuesto1_monto`, `exoneracion1_incluir`, `exoneracion1_tipo_doc`, `exoneracion1_numero_doc`, `exoneracion1_institucion`, `exoneracion1_fecha_doc`, `exoneracion1_monto_exoneracion`, `exoneracion1_tarifa_exonerada`, `impuesto2_codigo`,  `impuesto2_tarifa`, `impuesto2_monto`, `exoneracion2_incluir`, `exoneracion2_tipo_doc`, `exoneracion2_numero_doc`, `exoneracion2_institucion`, `exoneracion2_fecha_doc`, `exoneracion2_monto_exoneracion`, `exoneracion2_tarifa_exonerada`,`impuesto_neto`, `monto_total_linea`) VALUE ( '" + idEn + "','" + detalle.clave + "', '" + detalle.numero_linea + "', '" + detalle.codigo_cabys + "','01','" + detalle.tipo_cod_producto + "',@codigo_producto, '" + detalle.servicio + "', '" + detalle.cantidad + "', '" + detalle.unidad_medida + "', '" + detalle.detalle.Replace("'", "") + "', '" + detalle.precio_unitario + "','" + detalle.monto_total + "', '" + detalle.monto_descuento + "', '" + detalle.naturaleza_descuento + "', '" + detalle.subtotal + "', '" + detalle.base_imponible + "', '" + detalle.impuesto1_codigo + "',  '" + detalle.impuesto1_codigo_tarifa + "','" + detalle.impuesto1_tarifa + "', '" + detalle.impuesto1_monto + "', '" + detalle.exoneracion1_incluir + "', '" + detalle.exoneracion1_tipo_doc + "',@exoneracion1_numero_doc, @exoneracion1_institucion, '" + detalle.exoneracion1_fecha_doc + "', '" + detalle.exoneracion1_monto_exoneracion + "', '" + detalle.exoneracion1_tarifa_exonerada + "', '" + detalle.impuesto2_codigo + "', '" + detalle.impuesto2_tarifa + "', '" + detalle.impuesto2_monto + "', '" + detalle.exoneracion2_incluir + "', '" + detalle.exoneracion2_tipo_doc + "',@exoneracion2_numero_doc, @exoneracion2_institucion, '" + detalle.exoneracion2_fecha_doc + "', '" + detalle.exoneracion2_monto_exoneracion + "', '" + detalle.exoneracion2_tarifa_exonerada + "','" + detalle.impuesto_neto + "', '" + detalle.monto_total_linea + "')";
 
                                             if (enviar == true)
                                             {
-                                                baseDatos.actualizarTablas(precon);
+                                                baseDatos.actualizarTablas(precon, new MySqlParameter("@codigo_producto", detalle.codigo_producto ?? ""),
+                                                    new MySqlParameter("@exoneracion1_numero_doc", detalle.exoneracion1_numero_doc ?? ""), new MySqlParameter("@exoneracion1_institucion", detalle.exoneracion1_institucion ?? ""),
+                                                    new MySqlParameter("@exoneracion2_numero_doc", detalle.exoneracion2_numero_doc ?? ""), new MySqlParameter("@exoneracion2_institucion", detalle.exoneracion2_institucion ?? ""));
                                             }
                                         }
 
@@ -539,7 +542,7 @@ namespace EnvioWebService
 
 
                                 //registrando en la tabla si los registro se enviaron correctamente
-                                baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + fact.Rows[f]["FACTURA"] + "");
+                                baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + fact.Rows[f]["FACTURA"] + " AND CODIGO = " + fact.Rows[f]["CODIGO"]);
                             }
                             else
                             {
@@ -551,12 +554,13 @@ namespace EnvioWebService
 
 
 
+                                // The number of the last stored line: a run that failed partway
+                                // stored only the first lines, so those after it are inserted now.
                                 int cantidatreg = baseDatos.validarRepetidosLineas(idEn);
+                                lineaDetalle = baseDatos.obtenerDetalleFacturasCompra(factura, Convert.ToInt32(fact.Rows[f]["codigo"]));
 
-
-                                if (cantidatreg == 0)
+                                if (cantidatreg == 0 || cantidatreg < lineaDetalle.Rows.Count)
                                 {
-                                    lineaDetalle = baseDatos.obtenerDetalleFacturasCompra(factura, Convert.ToInt32(fact.Rows[f]["codigo"]));
 
                                     //registrar detalle de la o las facturas
                                     if (lineaDetalle.Rows.Count > 0)
@@ -564,7 +568,7 @@ namespace EnvioWebService
                                         for (int d = 0; d <= lineaDetalle.Rows.Count - 1; d++)
                                         {
                                             detalle = new clsRegistroGS();
-                                            if (!(lineaDetalle.Rows[d]["Cantidad"] is DBNull))
+                                            if (!(lineaDetalle.Rows[d]["Cantidad"] is DBNull) && d + 1 > cantidatreg)
                                             {
                                                 detalle.clave = registro.clave;
                                                 detalle.numero_linea = d + 1;
@@ -667,8 +671,8 @@ namespace EnvioWebService
                                                             detalle.exoneracion1_numero_doc = Convert.ToString(fact.Rows[f]["NUMDOC"]);
                                                             detalle.exoneracion1_institucion = clave;
 
-                                                            string fechaexo = Convert.ToString(fact.Rows[f]["FECHAEXO"]);
-                                                            DateTime dateValue2 = Convert.ToDateTime(fechan, culture);
+                                                            string fechaexo = Convert.ToString(fact.Rows[f]["FECHAEXO"], culture);
+                                                            DateTime dateValue2 = Convert.ToDateTime(fechaexo, culture);
 
                                                             detalle.exoneracion1_fecha_doc = dateValue2;
                                                             detalle.exoneracion1_tarifa_exonerada = Convert.ToInt32(fact.Rows[f]["EXONERAPOR"]);
@@ -716,11 +720,13 @@ namespace EnvioWebService
 
 
                                                 string precon =
-                                                     "INSERT INTO LINEA (`id_encabezado`, `clave`, `numero_linea`,`codigo_cabys`,`tipo_transaccion`, `tipo_cod_producto`,`codigo_producto`, `servicio`, `cantidad`, `unidad_medida`,`detalle`,`precio_unitario`, `monto_total`, `monto_descuento`, `naturaleza_descuento`,`subtotal`,`base_imponible`, `impuesto1_codigo`,impuesto1_codigo_tarifa, `impuesto1_tarifa`, `impuesto1_monto`, `exoneracion1_incluir`, `exoneracion1_tipo_doc`, `exoneracion1_numero_doc`, `exoneracion1_institucion`, `exoneracion1_fecha_doc`, `exoneracion1_monto_exoneracion`, `exoneracion1_tarifa_exonerada`, `impuesto2_codigo`,  `impuesto2_tarifa`, `impuesto2_monto`, `exoneracion2_incluir`, `exoneracion2_tipo_doc`, `exoneracion2_numero_doc`, `exoneracion2_institucion`, `exoneracion2_fecha_doc`, `exoneracion2_monto_exoneracion`, `exoneracion2_tarifa_exonerada`,`impuesto_neto`, `monto_total_linea`) VALUE ( '" + idEn2 + "','" + detalle.clave + "', '" + detalle.numero_linea + "', '" + detalle.codigo_cabys + "','01','" + detalle.tipo_cod_producto + "','" + detalle.codigo_producto + "', '" + detalle.servicio + "', '" + detalle.cantidad + "', '" + detalle.unidad_medida + "', '" + detalle.detalle.Replace("'", "") + "', '" + detalle.precio_unitario + "','" + detalle.monto_total + "', '" + detalle.monto_descuento + "', '" + detalle.naturaleza_descuento + "', '" + detalle.subtotal + "', '" + detalle.base_imponible + "', '" + detalle.impuesto1_codigo + "',  '" + detalle.impuesto1_codigo_tarifa + "','" + detalle.impuesto1_tarifa + "', '" + detalle.impuesto1_monto + "', '" + detalle.exoneracion1_incluir + "', '" + detalle.exoneracion1_tipo_doc + "','" + detalle.exoneracion1_numero_doc + "', '" + detalle.exoneracion1_institucion + "', '" + detalle.exoneracion1_fecha_doc + "', '" + detalle.exoneracion1_monto_exoneracion + "', '" + detalle.exoneracion1_tarifa_exonerada + "', '" + detalle.impuesto2_codigo + "', '" + detalle.impuesto2_tarifa + "', '" + detalle.impuesto2_monto + "', '" + detalle.exoneracion2_incluir + "', '" + detalle.exoneracion2_tipo_doc + "','" + detalle.exoneracion2_numero_doc + "', '" + detalle.exoneracion2_institucion + "', '" + detalle.exoneracion2_fecha_doc + "', '" + detalle.exoneracion2_monto_exoneracion + "', '" + detalle.exoneracion2_tarifa_exonerada + "','" + detalle.impuesto_neto + "', '" + detalle.monto_total_linea + "')";
+                                                     "INSERT INTO LINEA (`id_encabezado`, `clave`, `numero_linea`,`codigo_cabys`,`tipo_transaccion`, `tipo_cod_producto`,`codigo_producto`, `servicio`, `cantidad`, `unidad_medida`,`detalle`,`precio_unitario`, `monto_total`, `monto_descuento`, `naturaleza_descuento`,`subtotal`,`base_imponible`, `impuesto1_codigo`,impuesto1_codigo_tarifa, `impuesto1_tarifa`, `impuesto1_monto`, `exoneracion1_incluir`, `exoneracion1_tipo_doc`, `exoneracion1_numero_doc`, `exoneracion1_institucion`, `exoneracion1_fecha_doc`, `exoneracion1_monto_exoneracion`, `exoneracion1_tarifa_exonerada`, `impuesto2_codigo`,  `impuesto2_tarifa`, `impuesto2_monto`, `exoneracion2_incluir`, `exoneracion2_tipo_doc`, `exoneracion2_numero_doc`, `exoneracion2_institucion`, `exoneracion2_fecha_doc`, `exoneracion2_monto_exoneracion`, `exoneracion2_tarifa_exonerada`,`impuesto_neto`, `monto_total_linea`) VALUE ( '" + idEn2 + "','" + detalle.clave + "', '" + detalle.numero_linea + "', '" + detalle.codigo_cabys + "','01','" + detalle.tipo_cod_producto + "',@codigo_producto, '" + detalle.servicio + "', '" + detalle.cantidad + "', '" + detalle.unidad_medida + "', '" + detalle.detalle.Replace("'", "") + "', '" + detalle.precio_unitario + "','" + detalle.monto_total + "', '" + detalle.monto_descuento + "', '" + detalle.naturaleza_descuento + "', '" + detalle.subtotal + "', '" + detalle.base_imponible + "', '" + detalle.impuesto1_codigo + "',  '" + detalle.impuesto1_codigo_tarifa + "','" + detalle.impuesto1_tarifa + "', '" + detalle.impuesto1_monto + "', '" + detalle.exoneracion1_incluir + "', '" + detalle.exoneracion1_tipo_doc + "',@exoneracion1_numero_doc, @exoneracion1_institucion, '" + detalle.exoneracion1_fecha_doc + "', '" + detalle.exoneracion1_monto_exoneracion + "', '" + detalle.exoneracion1_tarifa_exonerada + "', '" + detalle.impuesto2_codigo + "', '" + detalle.impuesto2_tarifa + "', '" + detalle.impuesto2_monto + "', '" + detalle.exoneracion2_incluir + "', '" + detalle.exoneracion2_tipo_doc + "',@exoneracion2_numero_doc, @exoneracion2_institucion, '" + detalle.exoneracion2_fecha_doc + "', '" + detalle.exoneracion2_monto_exoneracion + "', '" + detalle.exoneracion2_tarifa_exonerada + "','" + detalle.impuesto_neto + "', '" + detalle.monto_total_linea + "')";
 
                                                 if (enviar == true)
                                                 {
-                                                    baseDatos.actualizarTablas(precon);
+                                                    baseDatos.actualizarTablas(precon, new MySqlParameter("@codigo_producto", detalle.codigo_producto ?? ""),
+                                                        new MySqlParameter("@exoneracion1_numero_doc", detalle.exoneracion1_numero_doc ?? ""), new MySqlParameter("@exoneracion1_institucion", detalle.exoneracion1_institucion ?? ""),
+                                                        new MySqlParameter("@exoneracion2_numero_doc", detalle.exoneracion2_numero_doc ?? ""), new MySqlParameter("@exoneracion2_institucion", detalle.exoneracion2_institucion ?? ""));
                                                 }
                                             }
 
@@ -737,11 +743,11 @@ namespace EnvioWebService
 
 
                                     //registrando en la tabla si los registro se enviaron correctamente
-                                    baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + fact.Rows[f]["FACTURA"] + "");
+                                    baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + fact.Rows[f]["FACTURA"] + " AND CODIGO = " + fact.Rows[f]["CODIGO"]);
                                 }
                                 else
                                 {
-                                    baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + fact.Rows[f]["FACTURA"] + "");
+                                    baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + fact.Rows[f]["FACTURA"] + " AND CODIGO = " + fact.Rows[f]["CODIGO"]);
                                 }
 
 

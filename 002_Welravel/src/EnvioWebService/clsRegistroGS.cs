@@ -276,23 +276,24 @@ namespace EnvioWebService
 
         /// <summary>
         /// Cuts value to at most length decimal places without rounding. For example, 12.3456789
-        /// with length 5 gives 12.34567, and 1.25 with length 5 stays 1.25. The split expects the
-        /// text of value to contain a '.'; a value with no '.' in its text leaves decimales with
-        /// one element, and indexing decimales[1] throws.
+        /// with length 5 gives 12.34567, and 1.25 with length 5 stays 1.25. The text of value is
+        /// written with a '.' whatever the machine's culture; a whole number is returned as it is.
         /// </summary>
         private decimal Truncate(decimal value, int length)
         {
-            string[] decimales = value.ToString().Split('.');
+            string[] decimales = value.ToString(System.Globalization.CultureInfo.InvariantCulture).Split('.');
+            if (decimales.Length < 2)
+                return value;
 
             // Only the fractional part is shortened. The integer part in decimales[0] is always
             // kept whole.
             if (decimales[1].Length >= length)
             {
-                return Convert.ToDecimal(decimales[0] + "." + decimales[1].Substring(0, length));
+                return Convert.ToDecimal(decimales[0] + "." + decimales[1].Substring(0, length), System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {
-                return Convert.ToDecimal(decimales[0] + "." + decimales[1].Substring(0, decimales[1].Length));
+                return Convert.ToDecimal(decimales[0] + "." + decimales[1].Substring(0, decimales[1].Length), System.Globalization.CultureInfo.InvariantCulture);
             }
 
         }
@@ -436,12 +437,12 @@ namespace EnvioWebService
 
 
 
-                        // Source dates are parsed with the hu-HU culture's date format, not the
-                        // thread culture, so the parse does not change with the machine's regional
-                        // settings.
+                        // Source dates are written and parsed with the hu-HU culture's date format,
+                        // not the thread culture, so the parse does not change with the machine's
+                        // regional settings.
                         System.Globalization.CultureInfo MyCultureInfo = new System.Globalization.CultureInfo("hu-HU");
 
-                        string infoFecha = Convert.ToString(tablaTemp.Rows[i]["FECHACREA"]);
+                        string infoFecha = Convert.ToString(tablaTemp.Rows[i]["FECHACREA"], MyCultureInfo);
                         DateTime fecha = Convert.ToDateTime(infoFecha, MyCultureInfo);
 
                         // HORA is read by fixed positions 0, 3 and 6, so it must be in "HH:mm:ss"
@@ -913,13 +914,12 @@ namespace EnvioWebService
                         try
                         {
                             // MONEDA 1 means USD and any other number means CRC. An empty MONEDA
-                            // leaves moneda and tipo_cambio unset here. TCAMBIO goes through
-                            // Convert.ToInt64, which rounds to a whole number (for example, 520.75
-                            // becomes 521). An empty TCAMBIO or a value of 0 or less gives 1.
+                            // leaves moneda and tipo_cambio unset here. TCAMBIO keeps its decimals
+                            // (for example, 520.75). An empty TCAMBIO or a value of 0 or less gives 1.
                             if (Convert.ToString(tablaTemp.Rows[i]["MONEDA"]) != "")
                             {
                                 clinea.moneda = Convert.ToInt64(tabla.Rows[i]["MONEDA"]) == 1 ? "USD" : "CRC";
-                                clinea.tipo_cambio = (Convert.ToString(tablaTemp.Rows[i]["TCAMBIO"]) != "") ? (Convert.ToInt64(tabla.Rows[i]["TCAMBIO"]) > 0 ? Convert.ToInt64(tablaTemp.Rows[i]["TCAMBIO"]) : 1) : 1;
+                                clinea.tipo_cambio = (Convert.ToString(tablaTemp.Rows[i]["TCAMBIO"]) != "") ? (Convert.ToDecimal(tabla.Rows[i]["TCAMBIO"]) > 0 ? Convert.ToDecimal(tablaTemp.Rows[i]["TCAMBIO"]) : 1) : 1;
                             }
 
 
@@ -1009,7 +1009,7 @@ namespace EnvioWebService
                                                                                   // ----------------------------------------
 
                                 //Obtener la fecha de linea y referencia
-                                string infoFecha1 = Convert.ToString(tabla.Rows[i]["FECHACREA"]);
+                                string infoFecha1 = Convert.ToString(tabla.Rows[i]["FECHACREA"], MyCultureInfo);
                                 // For notes with a reference, the date is parsed again from
                                 // FECHACREA alone. This overwrites the value set above, and the
                                 // HORA time part is dropped.
@@ -1503,7 +1503,7 @@ namespace EnvioWebService
                                                                 // If FECHAEXO cannot be parsed, the outer catch
                                                                 // clears exoneracion1_incluir, and the line is
                                                                 // stored without the exemption flag.
-                                                                DateTime infoFechaExoneracion = Convert.ToDateTime(Convert.ToString(tablaTemp.Rows[i]["FECHAEXO"]), new System.Globalization.CultureInfo("hu-HU"));
+                                                                DateTime infoFechaExoneracion = Convert.ToDateTime(Convert.ToString(tablaTemp.Rows[i]["FECHAEXO"], new System.Globalization.CultureInfo("hu-HU")), new System.Globalization.CultureInfo("hu-HU"));
                                                                 clineaDetalle.exoneracion1_fecha_doc = infoFechaExoneracion;
                                                                 try
                                                                 {
@@ -1721,19 +1721,19 @@ namespace EnvioWebService
 
                             //EXISTE EL ENCABEZADO
                             clineaDetalle = new clsRegistroGS();
-                            // This branch handles a header that was stored before. The lines are
-                            // rebuilt only if none are stored under its id.
+                            // This branch handles a header that was stored before. Its lines are
+                            // rebuilt if none are stored under its id, or only the first ones.
                             int idEnc = 0;
                             idEnc = baseDatos.obtenerIdEncabezado(clinea.clave);
-                            // A count of 0 means the header was stored without any lines, so the
-                            // lines are inserted now.
+                            // count is the number of the last stored line: a run that failed
+                            // partway stored only the first lines, so those after it are inserted now.
                             int count = baseDatos.validarRepetidosLineas(idEnc);
+                            infoFacturaDetalle = baseDatos.obtenerDetalleFacturas(numFactura, Convert.ToString(tabla.Rows[i]["SERIE"]));
 
                             // validar cantidad de registros , si la cantidad es mayor que uno no entrar
-                            if (count == 0)
+                            if (count == 0 || count < infoFacturaDetalle.Rows.Count)
                             {
                                 // TOMO ID  Y PROCESO INSERCION  EN LA TABLA LINEA
-                                infoFacturaDetalle = baseDatos.obtenerDetalleFacturas(numFactura, Convert.ToString(tabla.Rows[i]["SERIE"]));
 
                                 if (infoFacturaDetalle.Rows.Count > 0)
                                 {
@@ -1742,7 +1742,7 @@ namespace EnvioWebService
 
                                         clineaDetalle = new clsRegistroGS();
 
-                                        if (!(infoFacturaDetalle.Rows[j]["Cantidad"] is DBNull))
+                                        if (!(infoFacturaDetalle.Rows[j]["Cantidad"] is DBNull) && j + 1 > count)
                                         {
 
 
@@ -1755,9 +1755,7 @@ namespace EnvioWebService
                                             clineaDetalle.codigo_producto = Convert.ToString(infoFacturaDetalle.Rows[j]["CODIGO"]);
                                             clineaDetalle.servicio = Convert.ToInt32(infoFacturaDetalle.Rows[j]["FAMILIA"]) == 98 ? 1 : 0;
                                             clineaDetalle.cantidad = Convert.ToDecimal(infoFacturaDetalle.Rows[j]["CANTIDAD"]);
-                                            // Here the unit is always "Unid", even for services.
-                                            // Only servicio follows FAMILIA 98.
-                                            clineaDetalle.unidad_medida = "Unid";
+                                            clineaDetalle.unidad_medida = Convert.ToInt32(infoFacturaDetalle.Rows[j]["FAMILIA"]) == 98 ? "Sp" : "Unid";
                                             clineaDetalle.detalle = Convert.ToString(infoFacturaDetalle.Rows[j]["ARTICULO"]);
 
 
@@ -1957,7 +1955,7 @@ namespace EnvioWebService
 
                                                                     if (clineaDetalle.exoneracion1_tipo_doc == "0" || clineaDetalle.exoneracion1_tipo_doc == "01") clineaDetalle.exoneracion1_tipo_doc = "04";
 
-                                                                    DateTime infoFechaExoneracion = Convert.ToDateTime(Convert.ToString(tablaTemp.Rows[i]["FECHAEXO"]), new System.Globalization.CultureInfo("hu-HU"));
+                                                                    DateTime infoFechaExoneracion = Convert.ToDateTime(Convert.ToString(tablaTemp.Rows[i]["FECHAEXO"], new System.Globalization.CultureInfo("hu-HU")), new System.Globalization.CultureInfo("hu-HU"));
                                                                     clineaDetalle.exoneracion1_fecha_doc = infoFechaExoneracion;
                                                                     try
                                                                     {

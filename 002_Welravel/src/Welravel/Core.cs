@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using System;
@@ -268,10 +269,9 @@ namespace Welravel
                         // must come before this line.
                         strModeloXML = Base64Encode(strModeloXML);
 
-                        // The JSON is assembled by hand with single-quoted values inserted as they
-                        // are. None of these fields may contain a single quote, and the Base64
-                        // text never does.
-                        json = "{ 'CorreosAdicionales': '" + encabezado.registros[i].correos_adicionales + "', 'EmailUsuario': '" + encabezado.registros[i].usuario + "', 'PassUsuario': '" + encabezado.registros[i].password + "', 'Tipo': '" + encabezado.registros[i].tipo_documento + "', 'Xml': '" + strModeloXML + "' }";
+                        // The JSON is written by the serializer, so a quote in a stored value is
+                        // escaped.
+                        json = JsonConvert.SerializeObject(new { CorreosAdicionales = encabezado.registros[i].correos_adicionales, EmailUsuario = encabezado.registros[i].usuario, PassUsuario = encabezado.registros[i].password, Tipo = encabezado.registros[i].tipo_documento, Xml = strModeloXML });
 
                         // The inner try covers only the API call, so its message begins "Error al
                         // enviar al API". Failures while building the XML fall to the outer catch
@@ -289,7 +289,7 @@ namespace Welravel
                     catch (Exception exdet)
                     {
                         encabezado.registros[i].estado_envio = "";
-                        encabezado.mensaje_envio = encabezado.mensaje_envio + "Error de detalle: " + exdet.Message;
+                        encabezado.registros[i].mensaje_envio = "Error de detalle: " + exdet.Message;
                     }
 
                     // Every header that was not skipped above is written back here with the
@@ -299,6 +299,9 @@ namespace Welravel
             }
             catch (Exception exenc)
             {
+                // With no record loaded there is none to write the error into: the caller gets it.
+                if (encabezado.registros.Count == 0)
+                    throw;
                 encabezado.registros[0].estado_envio = "";
                 encabezado.mensaje_envio = encabezado.mensaje_envio + "Error en encabezado: " + exenc.Message;
                 encabezado.registros[0].ActualizarEncabezado(encabezado.registros[0].id, encabezado.registros[0].estado_envio, encabezado.registros[0].mensaje_envio, DateTime.Now);
@@ -379,7 +382,7 @@ namespace Welravel
                         // Base64 comes after every text replacement, as it does for invoices.
                         strModeloXML = Base64Encode(strModeloXML);
 
-                        json = "{ 'CorreosAdicionales': '" + recibo_encabezado.registros[i].correos_adicionales + "', 'EmailUsuario': '" + recibo_encabezado.registros[i].usuario + "', 'PassUsuario': '" + recibo_encabezado.registros[i].password + "', 'Tipo': '10', 'Xml': '" + strModeloXML + "' }";
+                        json = JsonConvert.SerializeObject(new { CorreosAdicionales = recibo_encabezado.registros[i].correos_adicionales, EmailUsuario = recibo_encabezado.registros[i].usuario, PassUsuario = recibo_encabezado.registros[i].password, Tipo = "10", Xml = strModeloXML });
 
                         try
                         {
@@ -394,7 +397,7 @@ namespace Welravel
                     catch (Exception exdet)
                     {
                         recibo_encabezado.registros[i].estado_envio = "";
-                        recibo_encabezado.mensaje_envio = recibo_encabezado.mensaje_envio + "Error de detalle: " + exdet.Message;
+                        recibo_encabezado.registros[i].mensaje_envio = "Error de detalle: " + exdet.Message;
                     }
 
                     // Each receipt that was not skipped is written back with the current time.
@@ -403,6 +406,9 @@ namespace Welravel
             }
             catch (Exception exenc)
             {
+                // With no receipt loaded there is none to write the error into: the caller gets it.
+                if (recibo_encabezado.registros.Count == 0)
+                    throw;
                 recibo_encabezado.registros[0].estado_envio = "";
                 recibo_encabezado.mensaje_envio = recibo_encabezado.mensaje_envio + "Error en encabezado: " + exenc.Message;
                 recibo_encabezado.registros[0].ActualizarEncabezado(recibo_encabezado.registros[0].id, recibo_encabezado.registros[0].estado_envio, recibo_encabezado.registros[0].mensaje_envio, DateTime.Now);
@@ -466,7 +472,7 @@ namespace Welravel
             }
 
             if (!String.IsNullOrWhiteSpace(encabezado.emisor_direccion_extranjero) && encabezado.tipo_documento == "08")
-                encabezadoXML += "<OtrasSenasExtranjero>" + encabezado.emisor_direccion + "</OtrasSenasExtranjero>";
+                encabezadoXML += "<OtrasSenasExtranjero>" + encabezado.emisor_direccion_extranjero + "</OtrasSenasExtranjero>";
 
             if (!String.IsNullOrWhiteSpace(encabezado.emisor_telefono))
             {
@@ -609,7 +615,7 @@ namespace Welravel
                 "<Receptor>" +
                 "<Nombre>" + recibo_encabezado.receptor_nombre + (recibo_encabezado.receptor_nombre.Length < 5 ? "     " : "") + "</Nombre>" +
                 "<Identificacion>" +
-                "<Tipo>" + (recibo_encabezado.receptor_tipo.Length == 9 ? "01" : (recibo_encabezado.receptor_tipo.Length == 10 && recibo_encabezado.receptor_tipo != "02") ? "02" : recibo_encabezado.receptor_tipo) + "</Tipo>" +
+                "<Tipo>" + (recibo_encabezado.receptor_identificacion.Length == 9 ? "01" : (recibo_encabezado.receptor_identificacion.Length == 10 && recibo_encabezado.receptor_tipo != "02") ? "02" : recibo_encabezado.receptor_tipo) + "</Tipo>" +
                 "<Numero>" + recibo_encabezado.receptor_identificacion + "</Numero>" +
                 "</Identificacion>";
 
@@ -1451,9 +1457,8 @@ namespace Welravel
                             continue;
                         }
 
-                        // Values are inserted without escaping, like the send payload, so none of
-                        // them may contain a single quote.
-                        string json = "{ 'EmailUsuario': '" + encabezado.registros[i].usuario + "', 'PassUsuario': '" + encabezado.registros[i].password + "', 'Clave': '" + encabezado.registros[i].clave + "' }";
+                        // Written by the serializer, like the send payload.
+                        string json = JsonConvert.SerializeObject(new { EmailUsuario = encabezado.registros[i].usuario, PassUsuario = encabezado.registros[i].password, Clave = encabezado.registros[i].clave });
 
                         try
                         {
@@ -1583,7 +1588,7 @@ namespace Welravel
                             continue;
                         }
 
-                        string json = "{ 'EmailUsuario': '" + recibo_encabezado.registros[i].usuario + "', 'PassUsuario': '" + recibo_encabezado.registros[i].password + "', 'Clave': '" + recibo_encabezado.registros[i].clave + "' }";
+                        string json = JsonConvert.SerializeObject(new { EmailUsuario = recibo_encabezado.registros[i].usuario, PassUsuario = recibo_encabezado.registros[i].password, Clave = recibo_encabezado.registros[i].clave });
 
                         try
                         {
@@ -1610,14 +1615,15 @@ namespace Welravel
             {
                 try
                 {
-                    // Fallback write to the first receipt. Unlike the invoice run, a failure here
-                    // is not logged.
+                    // Fallback write to the first receipt. If that write also fails, the original
+                    // exception message goes to the error log, as in the invoice run.
                     recibo_encabezado.registros[0].estado_hacienda = "0";
                     recibo_encabezado.mensaje_envio = recibo_encabezado.mensaje_envio + "Error en encabezado: " + exenc.Message;
                     recibo_encabezado.registros[0].ActualizarEncabezadoEstados(recibo_encabezado.registros[0].id, recibo_encabezado.registros[0].estado_hacienda, recibo_encabezado.registros[0].mensaje_hacienda);
                 }
                 catch (Exception)
                 {
+                    new EnvioWebService.clsDataBase().RegistrarError(exenc.Message);
                 }
             }
             finally

@@ -531,9 +531,8 @@ namespace Welravel
 
         public static bool VerificarEstructuraCorreo(string correo)
         {
-            // The pattern is not anchored, so a string counts as valid when any part of it looks
-            // like an address.
-            string regEx = @"\s*\w+([-+.']\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*\s*";
+            // The pattern is anchored, so the whole string must be one address.
+            string regEx = @"^\s*\w+([-+.']\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*\s*$";
             System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(correo, regEx);
             if (m.Success)
                 return true;

@@ -149,6 +149,7 @@ namespace Welravel
 
                     // The specific-tax fields are read only when especifico1_incluir is 1.
                     // Otherwise they stay 0.
+                    obLineaSurtido.especifico1_incluir = Convert.ToInt32(Tabla.Rows[i]["especifico1_incluir"]);
                     if (obLineaSurtido.especifico1_incluir == 1)
                     {
                         obLineaSurtido.especifico1_cantidad_unidad_medida = Convert.ToDecimal(Tabla.Rows[i]["especifico1_cantidad_unidad_medida"]);
@@ -178,6 +179,7 @@ namespace Welravel
                         if (Tabla.Rows[i]["impuesto2_tarifa"] == DBNull.Value && obLineaSurtido.impuesto2_codigo != "08") throw new Exception("impuesto2_tarifa no puede ser un valor nulo.");
                         if (Tabla.Rows[i]["impuesto2_tarifa"] == DBNull.Value) obLineaSurtido.impuesto2_tarifa = 0;
                         else obLineaSurtido.impuesto2_tarifa = Convert.ToDecimal(Tabla.Rows[i]["impuesto2_tarifa"]);
+                        obLineaSurtido.especifico2_incluir = Convert.ToInt32(Tabla.Rows[i]["especifico2_incluir"]);
                         if (obLineaSurtido.especifico2_incluir == 1)
                         {
                             obLineaSurtido.especifico2_cantidad_unidad_medida = Convert.ToDecimal(Tabla.Rows[i]["especifico2_cantidad_unidad_medida"]);

@@ -471,7 +471,7 @@ namespace Welravel
         public static bool VerificarEstructuraCorreo(string correo)
         {   
             //Validación de correo
-            string patron_email = @"\s*\w+([-+.']\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*\s*";                        
+            string patron_email = @"^\s*\w+([-+.']\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*\s*$";                        
 
             Match resultado_match = Regex.Match(correo, patron_email);
             if (resultado_match.Success)

@@ -44,9 +44,9 @@ namespace Welravel
                 byte[] myDataBuffer = new byte[0];
                 WebRequest myWebRequest = WebRequest.Create(url_descarga + archivo_descargar);
 
-                WebResponse myWebResponse = myWebRequest.GetResponse();
+                using WebResponse myWebResponse = myWebRequest.GetResponse();
 
-                Stream myStream = myWebResponse.GetResponseStream();
+                using Stream myStream = myWebResponse.GetResponseStream();
 
                 byte[] myBuffer = new byte[1024];
 
@@ -59,7 +59,7 @@ namespace Welravel
                 if (bytesDownloaded != null)
                     bytesDownloaded(args);
 
-                MemoryStream outStream = new MemoryStream();
+                using MemoryStream outStream = new MemoryStream();
                 while (true)
                 {
                     int bytesRead = myStream.Read(myBuffer, 0, myBuffer.Length);
@@ -75,7 +75,7 @@ namespace Welravel
 
                     outStream.Write(myBuffer, 0, bytesRead);
 
-                    args.downloaded = bytesRead;
+                    args.downloaded += bytesRead;
                     args.total = TotalContentLenght;
 
                     if (bytesDownloaded != null)
@@ -85,7 +85,7 @@ namespace Welravel
                 myStream.Close();
                 outStream.Close();
 
-                FileStream myFile = new FileStream(carpeta_local + archivo_descargar,
+                using FileStream myFile = new FileStream(carpeta_local + archivo_descargar,
                 FileMode.Create);
                 myFile.Write(myDataBuffer, 0, myDataBuffer.Length);
                 myFile.Close();

@@ -18,9 +18,9 @@ namespace Welravel
         public frmEstadisticas()
         {
             this.InitializeComponent();
-            // Figures load before the form is shown, so a failure here shows the message and
-            // closes the window during construction.
-            ObtenerEstadisticas();
+            // Figures load when the form loads, so a failure shows the message and closes the
+            // window once it exists, not during construction.
+            Load += (sender, e) => ObtenerEstadisticas();
         }
         /// <summary>
         /// A failed refresh also closes the window.
