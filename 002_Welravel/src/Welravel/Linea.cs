@@ -227,10 +227,8 @@ namespace Welravel
 						if (c.exoneracion1_incluir == 1 && Tabla.Rows[i]["exoneracion1_fecha_doc"] == DBNull.Value) throw new Exception("exoneracion1_fecha_doc no puede ser un valor nulo.");
 						c.exoneracion1_fecha_doc = Convert.ToDateTime(Tabla.Rows[i]["exoneracion1_fecha_doc"]);
 						if (Tabla.Rows[i]["exoneracion1_tarifa_exonerada"] == DBNull.Value) throw new Exception("exoneracion1_tarifa_exonerada no puede ser un valor nulo.");
-						// The exempted rate goes through Convert.ToInt32, which rounds to the
-						// nearest integer with ties to even before it is stored as a decimal. For
-						// example, 12.5 becomes 12 and 13.5 becomes 14.
-						c.exoneracion1_tarifa_exonerada = Convert.ToInt32(Tabla.Rows[i]["exoneracion1_tarifa_exonerada"]);
+						// The exempted rate keeps its decimals, for example 12.5.
+						c.exoneracion1_tarifa_exonerada = Convert.ToDecimal(Tabla.Rows[i]["exoneracion1_tarifa_exonerada"]);
 						if (Tabla.Rows[i]["exoneracion1_monto_exoneracion"] == DBNull.Value) throw new Exception("exoneracion1_monto_exoneracion no puede ser un valor nulo.");
 						c.exoneracion1_monto_exoneracion = Convert.ToDecimal(Tabla.Rows[i]["exoneracion1_monto_exoneracion"]);
 					}
@@ -282,7 +280,7 @@ namespace Welravel
 							if (c.exoneracion2_incluir == 1 && Tabla.Rows[i]["exoneracion2_fecha_doc"] == DBNull.Value) throw new Exception("exoneracion2_fecha_doc no puede ser un valor nulo.");
 							c.exoneracion2_fecha_doc = Convert.ToDateTime(Tabla.Rows[i]["exoneracion2_fecha_doc"]);
 							if (Tabla.Rows[i]["exoneracion2_tarifa_exonerada"] == DBNull.Value) throw new Exception("exoneracion2_tarifa_exonerada no puede ser un valor nulo.");
-							c.exoneracion2_tarifa_exonerada = Convert.ToInt32(Tabla.Rows[i]["exoneracion2_tarifa_exonerada"]);
+							c.exoneracion2_tarifa_exonerada = Convert.ToDecimal(Tabla.Rows[i]["exoneracion2_tarifa_exonerada"]);
 							if (Tabla.Rows[i]["exoneracion2_monto_exoneracion"] == DBNull.Value) throw new Exception("exoneracion2_monto_exoneracion no puede ser un valor nulo.");
 							c.exoneracion2_monto_exoneracion = Convert.ToDecimal(Tabla.Rows[i]["exoneracion2_monto_exoneracion"]);
 						}
