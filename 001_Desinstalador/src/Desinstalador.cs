@@ -85,9 +85,10 @@ namespace Desinstalador
             String ruta_app = Application.StartupPath;
             // Cuts the path at the first "\Version", so the uninstaller must run from a folder
             // under that segment; if it is absent, nothing is deleted.
-            if (ruta_app.IndexOf("\\Version") >= 0)
+            int version = ruta_app.IndexOf("\\Version");
+            if (version >= 0)
             {
-                ruta_app = ruta_app.Remove(ruta_app.IndexOf("\\Version"));
+                ruta_app = ruta_app.Remove(version);
 
                 DesinstalarApp(ruta_app);
             }

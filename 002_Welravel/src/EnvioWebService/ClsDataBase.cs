@@ -61,8 +61,6 @@ namespace EnvioWebService
             {
                 // Only a refused password is retried with the next one; any other failure, such
                 // as a server that is down, goes to the caller.
-                if (!e.Message.Contains("Access denied for user 'root'@'localhost'"))
-                    throw;
                 try
                 {
                     if (e.Message.Contains("Access denied for user 'root'@'localhost'"))
@@ -72,6 +70,8 @@ namespace EnvioWebService
                         Conn.ConnectionString = CadenaConexion;
                         Conn.Open();
                     }
+                    else
+                        throw;
                 }
                 catch (Exception err)
                 {
