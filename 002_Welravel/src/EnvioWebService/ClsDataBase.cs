@@ -726,13 +726,13 @@ namespace EnvioWebService
 
         private decimal Truncate(decimal value, int length)
         {
-            string[] h = value.ToString(CultureInfo.InvariantCulture).Split('.');
-            if (h.Length < 2)
+            string[] decimales = value.ToString(CultureInfo.InvariantCulture).Split('.');
+            if (decimales.Length < 2)
                 return value;
-            if (h[1].Length >= length)
-                return Convert.ToDecimal(h[0] + "." + h[1].Substring(0, length), CultureInfo.InvariantCulture);
+            if (decimales[1].Length >= length)
+                return Convert.ToDecimal(decimales[0] + "." + decimales[1].Substring(0, length), CultureInfo.InvariantCulture);
             else
-                return Convert.ToDecimal(h[0] + "." + h[1].Substring(0, h[1].Length), CultureInfo.InvariantCulture);
+                return Convert.ToDecimal(decimales[0] + "." + decimales[1].Substring(0, decimales[1].Length), CultureInfo.InvariantCulture);
         }
         public void registrarline(DataTable lineaNueva, int i, string clave)
         {
@@ -745,8 +745,6 @@ namespace EnvioWebService
             impuestos = 0;
             decimal desc;
             desc = 0;
-            decimal baseImponible;
-            baseImponible = 0;
             decimal total;
             total = 0;
 

@@ -9,7 +9,6 @@ namespace EnvioWebService
     class clsRegistroFC_GS
     {
         private clsDataBase baseDatos = new clsDataBase();
-        private DataTable infoReferenciaDoc;
         public int id
         {
             get;
@@ -150,13 +149,13 @@ namespace EnvioWebService
 
         private decimal Truncate(decimal value, int length)
         {
-            string[] dtmp = value.ToString().Split('.');
-            if (dtmp.Length > 1)
+            string[] decimales = value.ToString().Split('.');
+            if (decimales.Length > 1)
             {
-                if (dtmp[1].Length >= length)
-                    return Convert.ToDecimal(dtmp[0] + "." + dtmp[1].Substring(0, length));
+                if (decimales[1].Length >= length)
+                    return Convert.ToDecimal(decimales[0] + "." + decimales[1].Substring(0, length));
                 else
-                    return Convert.ToDecimal(dtmp[0] + "." + dtmp[1].Substring(0, dtmp[1].Length));
+                    return Convert.ToDecimal(decimales[0] + "." + decimales[1].Substring(0, decimales[1].Length));
             }
             else
             {
@@ -171,20 +170,16 @@ namespace EnvioWebService
         private void LlenarLista(DataTable tabla)
         {
 
-            DataTable fact = tabla;
             DataTable emisor = baseDatos.infoEmisor();
 
             clsRegistroGS registro, detalle;
             DataTable lineaDetalle;
             int factura;
-            int numero_linea_error = 0;
 
-            int idEncabezado = 0;
-            string clave = "";
-            int cant = 0;
+            string nombreReceptor = "";
             bool sinExoneracion = true;
             DateTime tiempoBucle = DateTime.Now;
-            for (int f = 0; f <= fact.Rows.Count - 1; f++)
+            for (int f = 0; f <= tabla.Rows.Count - 1; f++)
             {
                 try
                 {
@@ -204,11 +199,11 @@ namespace EnvioWebService
                         bool enviar = true;
                         //*************************************************************************//
 
-                        string tributo = Convert.ToString(fact.Rows[f]["TRIBUTA"]);
+                        string tributo = Convert.ToString(tabla.Rows[f]["TRIBUTA"]);
 
 
                         string fechas = "";
-                        DateTime fechaGe = Convert.ToDateTime(fact.Rows[f]["Fechacrea"]);
+                        DateTime fechaGe = Convert.ToDateTime(tabla.Rows[f]["Fechacrea"]);
                         fechas += fechaGe.ToString("dd");
                         fechas += fechaGe.ToString("MM");
                         fechas += fechaGe.ToString("yy");
@@ -224,8 +219,7 @@ namespace EnvioWebService
                             registro.clave = "506";
                             registro.clave += fechas;
 
-                            DataTable infoReferenciaDoc;
-                            infoReferenciaDoc = baseDatos.infoReceptorProveedor(Convert.ToInt32(tabla.Rows[f]["CODIGO"]));
+                            DataTable infoProveedor = baseDatos.infoReceptorProveedor(Convert.ToInt32(tabla.Rows[f]["CODIGO"]));
                             registro.clave += llenarEspacioCeros(12, Convert.ToString(emisor.Rows[0]["CEDULA"]));
                             registro.codigo_actividad_receptor = Convert.ToString(emisor.Rows[0]["ACTIVIDAD"]);
 
@@ -233,12 +227,12 @@ namespace EnvioWebService
                             {
                                 registro.codigo_actividad_receptor = "0" + registro.codigo_actividad_receptor;
                             }
-                            registro.codigo_actividad_emisor = Convert.ToString(infoReferenciaDoc.Rows[0]["ACTIVIDAD"]);
+                            registro.codigo_actividad_emisor = Convert.ToString(infoProveedor.Rows[0]["ACTIVIDAD"]);
                             if (registro.codigo_actividad_emisor.Length == 5)
                             {
                                 registro.codigo_actividad_emisor = "0" + registro.codigo_actividad_emisor;
                             }
-                            switch (Convert.ToString(fact.Rows[f]["SERIE"]))
+                            switch (Convert.ToString(tabla.Rows[f]["SERIE"]))
                             {
                                 case "CON":
                                     registro.tipo_documento = "08";
@@ -249,39 +243,38 @@ namespace EnvioWebService
                             }
 
                             var culture = new CultureInfo("hu-HU");
-                            string fechan = Convert.ToString(fact.Rows[f]["FECHACREA"], culture);
+                            string fechan = Convert.ToString(tabla.Rows[f]["FECHACREA"], culture);
 
-                            DateTime x = Convert.ToDateTime(fechan, culture);
-                            registro.fecha = x;
+                            registro.fecha = Convert.ToDateTime(fechan, culture);
                             registro.consecutivo_incompleto += Convert.ToString(emisor.Rows[0]["SUCURSAL"]);
                             registro.consecutivo_incompleto += "00001";
                             registro.consecutivo_incompleto += registro.tipo_documento;
-                            registro.consecutivo_incompleto += llenarEspacioCeros(10, Convert.ToString(fact.Rows[f]["CONSECUTIV"]));
+                            registro.consecutivo_incompleto += llenarEspacioCeros(10, Convert.ToString(tabla.Rows[f]["CONSECUTIV"]));
 
-                            factura = Convert.ToInt32(fact.Rows[f]["FACTURA"]);
+                            factura = Convert.ToInt32(tabla.Rows[f]["FACTURA"]);
                             registro.clave += registro.consecutivo_incompleto;
                             registro.clave += "1";
                             registro.clave += "99999999";
 
-                            registro.codigo_actividad_emisor = Convert.ToString(infoReferenciaDoc.Rows[0]["ACTIVIDAD"]);
+                            registro.codigo_actividad_emisor = Convert.ToString(infoProveedor.Rows[0]["ACTIVIDAD"]);
                             if (registro.codigo_actividad_emisor.Length == 5)
                             {
                                 registro.codigo_actividad_emisor = "0" + registro.codigo_actividad_emisor;
                             }
-                            registro.emisor_nombre = Convert.ToString(infoReferenciaDoc.Rows[0]["RAZON"]);
-                            registro.emisor_nom_comercial = Convert.ToString(infoReferenciaDoc.Rows[0]["NOMBRE"]);
-                            registro.emisor_tipo = "0" + Convert.ToString(infoReferenciaDoc.Rows[0]["TIPOCED"]);
-                            registro.emisor_identificacion = Convert.ToString(infoReferenciaDoc.Rows[0]["CEDULA"]);
-                            registro.emisor_provincia = Convert.ToString(infoReferenciaDoc.Rows[0]["PROVIN"]);
-                            registro.emisor_canton = Convert.ToString(infoReferenciaDoc.Rows[0]["CANTON"]);
-                            registro.emisor_distrito = Convert.ToString(infoReferenciaDoc.Rows[0]["DISTRITO"]);
-                            registro.emisor_direccion = Convert.ToString(infoReferenciaDoc.Rows[0]["DIRECCION"]);
-                            registro.emisor_telefono = Convert.ToString(infoReferenciaDoc.Rows[0]["TELEFONO"]) != "" ? Convert.ToString(infoReferenciaDoc.Rows[0]["TELEFONO"]) : "88888888";
-                            registro.emisor_email1 = Convert.ToString(infoReferenciaDoc.Rows[0]["EMAIL"]) != "" ? Convert.ToString(infoReferenciaDoc.Rows[0]["EMAIL"]) : "email@email.com";
+                            registro.emisor_nombre = Convert.ToString(infoProveedor.Rows[0]["RAZON"]);
+                            registro.emisor_nom_comercial = Convert.ToString(infoProveedor.Rows[0]["NOMBRE"]);
+                            registro.emisor_tipo = "0" + Convert.ToString(infoProveedor.Rows[0]["TIPOCED"]);
+                            registro.emisor_identificacion = Convert.ToString(infoProveedor.Rows[0]["CEDULA"]);
+                            registro.emisor_provincia = Convert.ToString(infoProveedor.Rows[0]["PROVIN"]);
+                            registro.emisor_canton = Convert.ToString(infoProveedor.Rows[0]["CANTON"]);
+                            registro.emisor_distrito = Convert.ToString(infoProveedor.Rows[0]["DISTRITO"]);
+                            registro.emisor_direccion = Convert.ToString(infoProveedor.Rows[0]["DIRECCION"]);
+                            registro.emisor_telefono = Convert.ToString(infoProveedor.Rows[0]["TELEFONO"]) != "" ? Convert.ToString(infoProveedor.Rows[0]["TELEFONO"]) : "88888888";
+                            registro.emisor_email1 = Convert.ToString(infoProveedor.Rows[0]["EMAIL"]) != "" ? Convert.ToString(infoProveedor.Rows[0]["EMAIL"]) : "email@email.com";
 
                             registro.receptor_incluir = 1;
                             registro.receptor_nombre = Convert.ToString(emisor.Rows[0]["NOMBRE"]);
-                            clave = registro.receptor_nombre;
+                            nombreReceptor = registro.receptor_nombre;
                             registro.receptor_identificacion = Convert.ToString(emisor.Rows[0]["CEDULA"]);
                             if (registro.receptor_identificacion != null)
                             {
@@ -299,13 +292,13 @@ namespace EnvioWebService
                             registro.receptor_canton = Convert.ToString(emisor.Rows[0]["CANTON"]);
                             registro.receptor_distrito = Convert.ToString(emisor.Rows[0]["DISTRITO"]);
                             registro.receptor_direccion = Convert.ToString(emisor.Rows[0]["DIRECCION"]);
-                            switch (Convert.ToString(fact.Rows[f]["SERIE"]))
+                            switch (Convert.ToString(tabla.Rows[f]["SERIE"]))
                             {
                                 case "CON":
                                     registro.condicion_venta = "01";
                                     registro.tipo_medio_pago1 = "01";
                                     registro.medio_pago_otros1 = "EFECTIVO";
-                                    registro.total_medio_pago1 = Convert.ToDecimal(fact.Rows[f]["MONTOFAC"]);
+                                    registro.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[f]["MONTOFAC"]);
                                     break;
                                 case "CRE":
                                     registro.condicion_venta = "02";
@@ -317,26 +310,26 @@ namespace EnvioWebService
 
                             if (registro.condicion_venta == "02")
                             {
-                                if (fact.Rows[f]["PLAZO"] is DBNull)
+                                if (tabla.Rows[f]["PLAZO"] is DBNull)
                                 {
                                     registro.plazo_credito = 0;
                                 }
                                 else
-                                    registro.plazo_credito = Convert.ToInt32(fact.Rows[f]["PLAZO"]);
+                                    registro.plazo_credito = Convert.ToInt32(tabla.Rows[f]["PLAZO"]);
                             }
                             else
                                 registro.plazo_credito = 0;
                             registro.moneda = "CRC";
                             registro.tipo_cambio = 1;
                             registro.ref_tipo_doc = "14";
-                            registro.ref_clave = Convert.ToString(fact.Rows[f]["FACTURA"]);
+                            registro.ref_clave = Convert.ToString(tabla.Rows[f]["FACTURA"]);
                             registro.ref_fecha = DateTime.Today;
                             registro.ref_codigo = "04";
                             registro.ref_razon = "FACTURA DE COMPRA SIMPLIFICADA";
 
-                            if (!(fact.Rows[f]["NOTAFAC"] is DBNull))
+                            if (!(tabla.Rows[f]["NOTAFAC"] is DBNull))
                             {
-                                registro.otros = "<OtroTexto>" + Convert.ToString(fact.Rows[f]["NOTAFAC"]) + "</OtroTexto>";
+                                registro.otros = "<OtroTexto>" + Convert.ToString(tabla.Rows[f]["NOTAFAC"]) + "</OtroTexto>";
                             }
                             else
                                 registro.otros = "";
@@ -368,7 +361,7 @@ namespace EnvioWebService
 
 
                                 }
-                                lineaDetalle = baseDatos.obtenerDetalleFacturasCompra(factura, Convert.ToInt32(fact.Rows[f]["codigo"]));
+                                lineaDetalle = baseDatos.obtenerDetalleFacturasCompra(factura, Convert.ToInt32(tabla.Rows[f]["codigo"]));
 
                                 //registrar detalle de la o las facturas
                                 if (lineaDetalle.Rows.Count > 0)
@@ -380,7 +373,6 @@ namespace EnvioWebService
                                         {
                                             detalle.clave = registro.clave;
                                             detalle.numero_linea = d + 1;
-                                            numero_linea_error = detalle.numero_linea;
                                             detalle.partida_arancelaria = "0";
                                             detalle.tipo_cod_producto = "01";
                                             detalle.codigo_producto = Convert.ToString(lineaDetalle.Rows[d]["CODIGO"]);
@@ -390,7 +382,7 @@ namespace EnvioWebService
                                             detalle.detalle = Convert.ToString(lineaDetalle.Rows[d]["ARTICULO"]);
                                             detalle.precio_unitario = Convert.ToDecimal(lineaDetalle.Rows[d]["PCOSTO"]);
                                             detalle.codigo_cabys = Convert.ToString(lineaDetalle.Rows[d]["CABYS"]);
-                                            detalle.monto_total = Convert.ToDecimal(detalle.cantidad * detalle.precio_unitario);
+                                            detalle.monto_total = detalle.cantidad * detalle.precio_unitario;
 
                                             if (lineaDetalle.Rows[d]["DESCUENTO"] is DBNull)
                                             {
@@ -403,7 +395,7 @@ namespace EnvioWebService
                                                 else
                                                 {
                                                     detalle.monto_descuento = detalle.monto_total - Convert.ToDecimal(lineaDetalle.Rows[d]["DESCUENTO"]);
-                                                    detalle.monto_descuento = Truncate(Convert.ToDecimal(detalle.monto_descuento), 5);
+                                                    detalle.monto_descuento = Truncate(detalle.monto_descuento, 5);
                                                 }
                                             }
 
@@ -434,7 +426,7 @@ namespace EnvioWebService
                                             {
                                                 if (Convert.ToInt32(lineaDetalle.Rows[d]["base"]) > 0)
                                                 {
-                                                    detalle.base_imponible = detalle.subtotal * (Convert.ToDecimal(lineaDetalle.Rows[d]["base"]) / (decimal)100.0);
+                                                    detalle.base_imponible = detalle.subtotal * (Convert.ToDecimal(lineaDetalle.Rows[d]["base"]) / 100);
                                                 }
                                             }
                                             catch
@@ -461,29 +453,27 @@ namespace EnvioWebService
 
                                             try
                                             {
-                                                if (!(fact.Rows[f]["INCLUIREXO"] is DBNull))
+                                                if (!(tabla.Rows[f]["INCLUIREXO"] is DBNull))
                                                 {
-                                                    if (Convert.ToInt32(fact.Rows[f]["INCLUIREXO"]) == 1)
+                                                    if (Convert.ToInt32(tabla.Rows[f]["INCLUIREXO"]) == 1)
                                                     {
                                                         detalle.exoneracion1_incluir = 1;
 
-                                                        int dtipo = Convert.ToInt32(fact.Rows[f]["tipodocex"]);
+                                                        int dtipo = Convert.ToInt32(tabla.Rows[f]["tipodocex"]);
                                                         if (dtipo == 8)
                                                         {
                                                             detalle.exoneracion1_tipo_doc = "99";
                                                         }
                                                         else
-                                                            detalle.exoneracion1_tipo_doc = "0" + Convert.ToString(fact.Rows[f]["TIPODOCEX"]);
+                                                            detalle.exoneracion1_tipo_doc = "0" + Convert.ToString(tabla.Rows[f]["TIPODOCEX"]);
 
 
-                                                        detalle.exoneracion1_numero_doc = Convert.ToString(fact.Rows[f]["NUMDOC"]);
-                                                        detalle.exoneracion1_institucion = clave;
+                                                        detalle.exoneracion1_numero_doc = Convert.ToString(tabla.Rows[f]["NUMDOC"]);
+                                                        detalle.exoneracion1_institucion = nombreReceptor;
 
-                                                        string fechaexo = Convert.ToString(fact.Rows[f]["FECHAEXO"], culture);
-                                                        DateTime dateValue2 = Convert.ToDateTime(fechaexo, culture);
-
-                                                        detalle.exoneracion1_fecha_doc = dateValue2;
-                                                        detalle.exoneracion1_tarifa_exonerada = Convert.ToInt32(fact.Rows[f]["EXONERAPOR"]);
+                                                        string fechaexo = Convert.ToString(tabla.Rows[f]["FECHAEXO"], culture);
+                                                        detalle.exoneracion1_fecha_doc = Convert.ToDateTime(fechaexo, culture);
+                                                        detalle.exoneracion1_tarifa_exonerada = Convert.ToInt32(tabla.Rows[f]["EXONERAPOR"]);
 
                                                         detalle.exoneracion1_monto_exoneracion = detalle.impuesto1_monto * (detalle.exoneracion1_tarifa_exonerada / 100);
 
@@ -513,9 +503,6 @@ namespace EnvioWebService
 
                                             int idEn = baseDatos.obtenerIdEncabezado(detalle.clave);
 
-                                            idEncabezado = idEn;
-                                            cant = detalle.numero_linea + 1;
-
 
 
                                             string precon =
@@ -536,13 +523,13 @@ namespace EnvioWebService
                                 {
                                     if (enviar == true)
                                     {
-                                        baseDatos.registrarline(fact, f, registro.clave);
+                                        baseDatos.registrarline(tabla, f, registro.clave);
                                     }
                                 }
 
 
                                 //registrando en la tabla si los registro se enviaron correctamente
-                                baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + fact.Rows[f]["FACTURA"] + " AND CODIGO = " + fact.Rows[f]["CODIGO"]);
+                                baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + tabla.Rows[f]["FACTURA"] + " AND CODIGO = " + tabla.Rows[f]["CODIGO"]);
                             }
                             else
                             {
@@ -557,7 +544,7 @@ namespace EnvioWebService
                                 // The number of the last stored line: a run that failed partway
                                 // stored only the first lines, so those after it are inserted now.
                                 int cantidatreg = baseDatos.validarRepetidosLineas(idEn);
-                                lineaDetalle = baseDatos.obtenerDetalleFacturasCompra(factura, Convert.ToInt32(fact.Rows[f]["codigo"]));
+                                lineaDetalle = baseDatos.obtenerDetalleFacturasCompra(factura, Convert.ToInt32(tabla.Rows[f]["codigo"]));
 
                                 if (cantidatreg == 0 || cantidatreg < lineaDetalle.Rows.Count)
                                 {
@@ -572,7 +559,6 @@ namespace EnvioWebService
                                             {
                                                 detalle.clave = registro.clave;
                                                 detalle.numero_linea = d + 1;
-                                                numero_linea_error = detalle.numero_linea;
                                                 detalle.partida_arancelaria = "0";
                                                 detalle.tipo_cod_producto = "01";
                                                 detalle.codigo_producto = Convert.ToString(lineaDetalle.Rows[d]["CODIGO"]);
@@ -582,7 +568,7 @@ namespace EnvioWebService
                                                 detalle.detalle = Convert.ToString(lineaDetalle.Rows[d]["ARTICULO"]);
                                                 detalle.precio_unitario = Convert.ToDecimal(lineaDetalle.Rows[d]["PCOSTO"]);
                                                 detalle.codigo_cabys = Convert.ToString(lineaDetalle.Rows[d]["CABYS"]);
-                                                detalle.monto_total = Convert.ToDecimal(detalle.cantidad * detalle.precio_unitario);
+                                                detalle.monto_total = detalle.cantidad * detalle.precio_unitario;
 
                                                 if (lineaDetalle.Rows[d]["DESCUENTO"] is DBNull)
                                                 {
@@ -626,7 +612,7 @@ namespace EnvioWebService
                                                 {
                                                     if (Convert.ToInt32(lineaDetalle.Rows[d]["base"]) > 0)
                                                     {
-                                                        detalle.base_imponible = detalle.subtotal * (Convert.ToDecimal(lineaDetalle.Rows[d]["base"]) / (decimal)100.0);
+                                                        detalle.base_imponible = detalle.subtotal * (Convert.ToDecimal(lineaDetalle.Rows[d]["base"]) / 100);
                                                     }
                                                 }
                                                 catch
@@ -653,29 +639,27 @@ namespace EnvioWebService
 
                                                 try
                                                 {
-                                                    if (!(fact.Rows[f]["INCLUIREXO"] is DBNull))
+                                                    if (!(tabla.Rows[f]["INCLUIREXO"] is DBNull))
                                                     {
-                                                        if (Convert.ToInt32(fact.Rows[f]["INCLUIREXO"]) == 1)
+                                                        if (Convert.ToInt32(tabla.Rows[f]["INCLUIREXO"]) == 1)
                                                         {
                                                             detalle.exoneracion1_incluir = 1;
 
-                                                            int dtipo = Convert.ToInt32(fact.Rows[f]["tipodocex"]);
+                                                            int dtipo = Convert.ToInt32(tabla.Rows[f]["tipodocex"]);
                                                             if (dtipo == 8)
                                                             {
                                                                 detalle.exoneracion1_tipo_doc = "99";
                                                             }
                                                             else
-                                                                detalle.exoneracion1_tipo_doc = "0" + Convert.ToString(fact.Rows[f]["TIPODOCEX"]);
+                                                                detalle.exoneracion1_tipo_doc = "0" + Convert.ToString(tabla.Rows[f]["TIPODOCEX"]);
 
 
-                                                            detalle.exoneracion1_numero_doc = Convert.ToString(fact.Rows[f]["NUMDOC"]);
-                                                            detalle.exoneracion1_institucion = clave;
+                                                            detalle.exoneracion1_numero_doc = Convert.ToString(tabla.Rows[f]["NUMDOC"]);
+                                                            detalle.exoneracion1_institucion = nombreReceptor;
 
-                                                            string fechaexo = Convert.ToString(fact.Rows[f]["FECHAEXO"], culture);
-                                                            DateTime dateValue2 = Convert.ToDateTime(fechaexo, culture);
-
-                                                            detalle.exoneracion1_fecha_doc = dateValue2;
-                                                            detalle.exoneracion1_tarifa_exonerada = Convert.ToInt32(fact.Rows[f]["EXONERAPOR"]);
+                                                            string fechaexo = Convert.ToString(tabla.Rows[f]["FECHAEXO"], culture);
+                                                            detalle.exoneracion1_fecha_doc = Convert.ToDateTime(fechaexo, culture);
+                                                            detalle.exoneracion1_tarifa_exonerada = Convert.ToInt32(tabla.Rows[f]["EXONERAPOR"]);
 
                                                             detalle.exoneracion1_monto_exoneracion = detalle.impuesto1_monto * (detalle.exoneracion1_tarifa_exonerada / 100);
 
@@ -715,9 +699,6 @@ namespace EnvioWebService
 
                                                 int idEn2 = baseDatos.obtenerIdEncabezado(detalle.clave);
 
-                                                idEncabezado = idEn2;
-                                                cant = detalle.numero_linea + 1;
-
 
                                                 string precon =
                                                      "INSERT INTO LINEA (`id_encabezado`, `clave`, `numero_linea`,`codigo_cabys`,`tipo_transaccion`, `tipo_cod_producto`,`codigo_producto`, `servicio`, `cantidad`, `unidad_medida`,`detalle`,`precio_unitario`, `monto_total`, `monto_descuento`, `naturaleza_descuento`,`subtotal`,`base_imponible`, `impuesto1_codigo`,impuesto1_codigo_tarifa, `impuesto1_tarifa`, `impuesto1_monto`, `exoneracion1_incluir`, `exoneracion1_tipo_doc`, `exoneracion1_numero_doc`, `exoneracion1_institucion`, `exoneracion1_fecha_doc`, `exoneracion1_monto_exoneracion`, `exoneracion1_tarifa_exonerada`, `impuesto2_codigo`,  `impuesto2_tarifa`, `impuesto2_monto`, `exoneracion2_incluir`, `exoneracion2_tipo_doc`, `exoneracion2_numero_doc`, `exoneracion2_institucion`, `exoneracion2_fecha_doc`, `exoneracion2_monto_exoneracion`, `exoneracion2_tarifa_exonerada`,`impuesto_neto`, `monto_total_linea`) VALUE ( '" + idEn2 + "','" + detalle.clave + "', '" + detalle.numero_linea + "', '" + detalle.codigo_cabys + "','01','" + detalle.tipo_cod_producto + "',@codigo_producto, '" + detalle.servicio + "', '" + detalle.cantidad + "', '" + detalle.unidad_medida + "', '" + detalle.detalle.Replace("'", "") + "', '" + detalle.precio_unitario + "','" + detalle.monto_total + "', '" + detalle.monto_descuento + "', '" + detalle.naturaleza_descuento + "', '" + detalle.subtotal + "', '" + detalle.base_imponible + "', '" + detalle.impuesto1_codigo + "',  '" + detalle.impuesto1_codigo_tarifa + "','" + detalle.impuesto1_tarifa + "', '" + detalle.impuesto1_monto + "', '" + detalle.exoneracion1_incluir + "', '" + detalle.exoneracion1_tipo_doc + "',@exoneracion1_numero_doc, @exoneracion1_institucion, '" + detalle.exoneracion1_fecha_doc + "', '" + detalle.exoneracion1_monto_exoneracion + "', '" + detalle.exoneracion1_tarifa_exonerada + "', '" + detalle.impuesto2_codigo + "', '" + detalle.impuesto2_tarifa + "', '" + detalle.impuesto2_monto + "', '" + detalle.exoneracion2_incluir + "', '" + detalle.exoneracion2_tipo_doc + "',@exoneracion2_numero_doc, @exoneracion2_institucion, '" + detalle.exoneracion2_fecha_doc + "', '" + detalle.exoneracion2_monto_exoneracion + "', '" + detalle.exoneracion2_tarifa_exonerada + "','" + detalle.impuesto_neto + "', '" + detalle.monto_total_linea + "')";
@@ -737,17 +718,17 @@ namespace EnvioWebService
                                     {
                                         if (enviar == true)
                                         {
-                                            baseDatos.registrarline(fact, f, registro.clave);
+                                            baseDatos.registrarline(tabla, f, registro.clave);
                                         }
                                     }
 
 
                                     //registrando en la tabla si los registro se enviaron correctamente
-                                    baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + fact.Rows[f]["FACTURA"] + " AND CODIGO = " + fact.Rows[f]["CODIGO"]);
+                                    baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + tabla.Rows[f]["FACTURA"] + " AND CODIGO = " + tabla.Rows[f]["CODIGO"]);
                                 }
                                 else
                                 {
-                                    baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + fact.Rows[f]["FACTURA"] + " AND CODIGO = " + fact.Rows[f]["CODIGO"]);
+                                    baseDatos.modificarEstado("UPDATE TABLA350 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + tabla.Rows[f]["FACTURA"] + " AND CODIGO = " + tabla.Rows[f]["CODIGO"]);
                                 }
 
 
@@ -757,7 +738,7 @@ namespace EnvioWebService
                 }
                 catch (Exception ex)
                 {
-                    string dfactura = Convert.ToString(fact.Rows[f]["FACTURA"]);
+                    string dfactura = Convert.ToString(tabla.Rows[f]["FACTURA"]);
                     clsDataBase Base = new clsDataBase();
                     Base.RegistrarError("Numero de Factura: " + dfactura + ", " + "Error ocurrido dentro de la clase clsRegistroGS: " + System.Environment.NewLine + ex.Message + ", " + "StackTrace:  " + ex.StackTrace);
                 }

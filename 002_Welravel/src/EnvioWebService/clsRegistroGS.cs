@@ -305,7 +305,6 @@ namespace EnvioWebService
         /// </summary>
         private void LlenarLista(DataTable tabla)
         {
-            DataTable tablaTemp = tabla;
             DataTable receptor;
             DataTable infoFacturaDetalle;
             // The emitter data is read once per call. Every use below takes Rows[0], so the
@@ -313,12 +312,7 @@ namespace EnvioWebService
             DataTable infoEmisor = baseDatos.infoEmisor();
             clsRegistroGS clinea;
             clsRegistroGS clineaDetalle;
-            int numLinea;
-            int numLineaC = 0;
-            string clave = "";
-            int irr = 0;
             int numFactura = 0;
-            string nomcliente = "";
             // This flag is declared outside both loops. Once any line sets it to false, it stays
             // false for every later line and document in this call. For a line without an
             // exemption, impuesto_neto equals impuesto1_monto, so either total formula gives the
@@ -326,7 +320,7 @@ namespace EnvioWebService
             bool conTributacion = true;
             // This is the start time for the one-minute limit checked on each row.
             DateTime hoy = DateTime.Now;
-            for (int i = 0; i <= (tablaTemp.Rows.Count - 1); i++)
+            for (int i = 0; i <= (tabla.Rows.Count - 1); i++)
             {
                 try
                 {
@@ -359,17 +353,17 @@ namespace EnvioWebService
                     bool incluirNC1_2025 = true;
                     // Convert.ToString turns DBNull into "", so rows with TRIBUTA NULL reach the
                     // branch below. A row with any other value is skipped silently.
-                    string consecutivo_doc = Convert.ToString(tablaTemp.Rows[i]["TRIBUTA"]);
+                    string consecutivo_doc = Convert.ToString(tabla.Rows[i]["TRIBUTA"]);
                     string letras = "";
                     // This date gives the day, month and year in ddMMyy form (6 digits) that go
                     // into the document key.
-                    DateTime Hoy = Convert.ToDateTime(tablaTemp.Rows[i]["Fechacrea"]);
+                    DateTime fechaCreacion = Convert.ToDateTime(tabla.Rows[i]["Fechacrea"]);
 
                     //VARIABLES GLOBALES
 
-                    letras = letras + Hoy.ToString("dd");
-                    letras = letras + Hoy.ToString("MM");
-                    letras = letras + Hoy.ToString("yy");
+                    letras = letras + fechaCreacion.ToString("dd");
+                    letras = letras + fechaCreacion.ToString("MM");
+                    letras = letras + fechaCreacion.ToString("yy");
 
                     if (consecutivo_doc.Equals(""))
                     {
@@ -405,7 +399,7 @@ namespace EnvioWebService
                         // to 01, NDE to 02, NCC, NCR and NCT to 03, and TIQ to 04. A series not
                         // listed leaves tipo_documento null, so the consecutive number gets no
                         // type digits and the number is taken from NUMNOTA.
-                        switch (Convert.ToString(tablaTemp.Rows[i]["SERIE"]))
+                        switch (Convert.ToString(tabla.Rows[i]["SERIE"]))
                         {
                             case "CON":
                                 clinea.tipo_documento = "01";
@@ -442,7 +436,7 @@ namespace EnvioWebService
                         // regional settings.
                         System.Globalization.CultureInfo MyCultureInfo = new System.Globalization.CultureInfo("hu-HU");
 
-                        string infoFecha = Convert.ToString(tablaTemp.Rows[i]["FECHACREA"], MyCultureInfo);
+                        string infoFecha = Convert.ToString(tabla.Rows[i]["FECHACREA"], MyCultureInfo);
                         DateTime fecha = Convert.ToDateTime(infoFecha, MyCultureInfo);
 
                         // HORA is read by fixed positions 0, 3 and 6, so it must be in "HH:mm:ss"
@@ -450,7 +444,7 @@ namespace EnvioWebService
                         // pending. The time is added to the date parsed from FECHACREA.
                         if (!(tabla.Rows[i]["HORA"] is DBNull))
                         {
-                            var Hora = Convert.ToString(tablaTemp.Rows[i]["HORA"]);
+                            var Hora = Convert.ToString(tabla.Rows[i]["HORA"]);
                             var horaA = Hora.Substring(0, 2);//HORA
                             var Minutos = Hora.Substring(3, 2);//MINUTOS
                             var Segundos = Hora.Substring(6, 2);//SEGUNDOS
@@ -475,15 +469,15 @@ namespace EnvioWebService
                             // Invoices and tickets are numbered by FACTURA, and notes by NUMNOTA.
                             // numFactura keeps that same number so the detail rows can be fetched
                             // later with the series.
-                            clinea.consecutivo_incompleto = clinea.consecutivo_incompleto + llenarEspacioCeros(10, Convert.ToString(tablaTemp.Rows[i]["FACTURA"]));
-                            numFactura = Convert.ToInt32(tablaTemp.Rows[i]["FACTURA"]);
+                            clinea.consecutivo_incompleto = clinea.consecutivo_incompleto + llenarEspacioCeros(10, Convert.ToString(tabla.Rows[i]["FACTURA"]));
+                            numFactura = Convert.ToInt32(tabla.Rows[i]["FACTURA"]);
 
                         }
                         else
                         {
 
-                            clinea.consecutivo_incompleto = clinea.consecutivo_incompleto + llenarEspacioCeros(10, Convert.ToString(tablaTemp.Rows[i]["NUMNOTA"]));
-                            numFactura = Convert.ToInt32(tablaTemp.Rows[i]["NUMNOTA"]);
+                            clinea.consecutivo_incompleto = clinea.consecutivo_incompleto + llenarEspacioCeros(10, Convert.ToString(tabla.Rows[i]["NUMNOTA"]));
+                            numFactura = Convert.ToInt32(tabla.Rows[i]["NUMNOTA"]);
 
                         }
 
@@ -535,8 +529,6 @@ namespace EnvioWebService
                                 clinea.receptor_incluir = 1;
                                 clinea.receptor_nombre = Convert.ToString(receptor.Rows[0]["RAZON"]);
                                 clinea.receptor_nom_comercial = Convert.ToString(receptor.Rows[0]["NOMBRE"]);
-
-                                nomcliente = clinea.receptor_nombre;
 
                                 clinea.receptor_identificacion = Convert.ToString(receptor.Rows[0]["CEDULA"]);
 
@@ -612,7 +604,7 @@ namespace EnvioWebService
                             clinea.receptor_nombre = "Cliente de Contado";
                             clinea.receptor_identificacion = "";
                             clinea.receptor_tipo = "";
-                            if (Convert.ToString(tablaTemp.Rows[i]["SERIE"]) != "TIQ" && Convert.ToString(tablaTemp.Rows[i]["SERIE"]) != "NCT"  )
+                            if (Convert.ToString(tabla.Rows[i]["SERIE"]) != "TIQ" && Convert.ToString(tabla.Rows[i]["SERIE"]) != "NCT"  )
                             {
                                 clinea.receptor_identificacion = "000000000"; 
                                 clinea.receptor_tipo = "01";
@@ -633,7 +625,7 @@ namespace EnvioWebService
                         // CODICIÓN VENTA---------------
 
 
-                        switch (Convert.ToString(tablaTemp.Rows[i]["SERIE"]))
+                        switch (Convert.ToString(tabla.Rows[i]["SERIE"]))
                         {
                             case "CON":
                                 clinea.condicion_venta = "01";
@@ -662,11 +654,11 @@ namespace EnvioWebService
                         // A credit term is stored only for credit sales. A NULL PLAZO gives 0.
                         if (clinea.condicion_venta == "02")
                         {
-                            if ((tablaTemp.Rows[i]["PLAZO"] is DBNull))
+                            if ((tabla.Rows[i]["PLAZO"] is DBNull))
                             {
                                 clinea.plazo_credito = 0;
                             }
-                            else clinea.plazo_credito = Convert.ToInt32(tablaTemp.Rows[i]["PLAZO"]);
+                            else clinea.plazo_credito = Convert.ToInt32(tabla.Rows[i]["PLAZO"]);
                         }
                         else clinea.plazo_credito = 0;
 
@@ -685,69 +677,69 @@ namespace EnvioWebService
                                 // If any of these columns is missing or NULL, the conversion
                                 // throws and the catch below falls back to SERIE3.
                                 int cnt_medio = 0;
-                                if (Convert.ToDecimal(tablaTemp.Rows[i]["EFECTIVO"]) > 0) cnt_medio += 1;
-                                if (Convert.ToDecimal(tablaTemp.Rows[i]["TARJETA"]) > 0) cnt_medio += 1;
-                                if (Convert.ToDecimal(tablaTemp.Rows[i]["SINPE"]) > 0) cnt_medio += 1;
-                                if (Convert.ToDecimal(tablaTemp.Rows[i]["TRANSFE"]) > 0) cnt_medio += 1;
-                                if (Convert.ToDecimal(tablaTemp.Rows[i]["OTROS"]) > 0) cnt_medio += 1;
+                                if (Convert.ToDecimal(tabla.Rows[i]["EFECTIVO"]) > 0) cnt_medio += 1;
+                                if (Convert.ToDecimal(tabla.Rows[i]["TARJETA"]) > 0) cnt_medio += 1;
+                                if (Convert.ToDecimal(tabla.Rows[i]["SINPE"]) > 0) cnt_medio += 1;
+                                if (Convert.ToDecimal(tabla.Rows[i]["TRANSFE"]) > 0) cnt_medio += 1;
+                                if (Convert.ToDecimal(tabla.Rows[i]["OTROS"]) > 0) cnt_medio += 1;
 
                                 // When no payment column has an amount, the method comes from
                                 // SERIE3. EFE and any unknown value mean cash, TAR means card, and
                                 // MONTO is the amount.
                                 if (cnt_medio == 0)
                                 {
-                                    switch (Convert.ToString(tablaTemp.Rows[i]["SERIE3"]))
+                                    switch (Convert.ToString(tabla.Rows[i]["SERIE3"]))
                                     {
                                         case "EFE":
                                             clinea.tipo_medio_pago1 = "01";
                                             clinea.medio_pago_otros1 = "EFECTIVO";
-                                            clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                            clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
                                             break;
                                         case "TAR":
                                             clinea.tipo_medio_pago1 = "02";
                                             clinea.medio_pago_otros1 = "TARJETA";
-                                            clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                            clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
 
                                             break;
                                         default:
                                             clinea.tipo_medio_pago1 = "01";
                                             clinea.medio_pago_otros1 = "EFECTIVO";
-                                            clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                            clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
                                             break;
                                     }
                                 }
                                 else if (cnt_medio == 1)
                                 {
-                                    if (Convert.ToDecimal(tablaTemp.Rows[i]["EFECTIVO"]) > 0)
+                                    if (Convert.ToDecimal(tabla.Rows[i]["EFECTIVO"]) > 0)
                                     {
                                         clinea.tipo_medio_pago1 = "01";
                                         clinea.medio_pago_otros1 = "EFECTIVO";
-                                        clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                        clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
                                     }
-                                    else if (Convert.ToDecimal(tablaTemp.Rows[i]["TARJETA"]) > 0)
+                                    else if (Convert.ToDecimal(tabla.Rows[i]["TARJETA"]) > 0)
                                     {
                                         clinea.tipo_medio_pago1 = "02";
                                         clinea.medio_pago_otros1 = "TARJETA";
-                                        clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                        clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
                                     }
-                                    else if (Convert.ToDecimal(tablaTemp.Rows[i]["SINPE"]) > 0)
+                                    else if (Convert.ToDecimal(tabla.Rows[i]["SINPE"]) > 0)
                                     {
                                         clinea.tipo_medio_pago1 = "06";
                                         clinea.medio_pago_otros1 = "SINPE";
-                                        clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                        clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
                                     }
-                                    else if (Convert.ToDecimal(tablaTemp.Rows[i]["TRANSFE"]) > 0)
+                                    else if (Convert.ToDecimal(tabla.Rows[i]["TRANSFE"]) > 0)
                                     {
                                         clinea.tipo_medio_pago1 = "04";
                                         clinea.medio_pago_otros1 = "TRANSFERENCIA";
-                                        clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                        clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
 
                                     }
-                                    else if (Convert.ToDecimal(tablaTemp.Rows[i]["OTROS"]) > 0)
+                                    else if (Convert.ToDecimal(tabla.Rows[i]["OTROS"]) > 0)
                                     {
                                         clinea.tipo_medio_pago1 = "99";
                                         clinea.medio_pago_otros1 = "OTROS";
-                                        clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                        clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
                                     }
                                 }
                                 else
@@ -758,80 +750,80 @@ namespace EnvioWebService
                                     // SINPE 3000 fill slot 1 with cash 2000 and slot 2 with SINPE
                                     // 3000. m_existente is always the next free slot number.
                                     int m_existente = 1;
-                                    if (Convert.ToDecimal(tablaTemp.Rows[i]["EFECTIVO"]) > 0)
+                                    if (Convert.ToDecimal(tabla.Rows[i]["EFECTIVO"]) > 0)
                                     {
                                         clinea.tipo_medio_pago1 = "01";
                                         clinea.medio_pago_otros1 = "EFECTIVO";
-                                        clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["EFECTIVO"]);
+                                        clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["EFECTIVO"]);
                                         m_existente += 1;
                                     }
-                                    if (Convert.ToDecimal(tablaTemp.Rows[i]["TARJETA"]) > 0)
+                                    if (Convert.ToDecimal(tabla.Rows[i]["TARJETA"]) > 0)
                                     {
                                         switch (m_existente)
                                         {
                                             case 1:
                                                 clinea.tipo_medio_pago1 = "02";
                                                 clinea.medio_pago_otros1 = "TARJETA";
-                                                clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["TARJETA"]);
+                                                clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["TARJETA"]);
                                                 break;
                                             case 2:
                                                 clinea.tipo_medio_pago2 = "02";
                                                 clinea.medio_pago_otros2 = "TARJETA";
-                                                clinea.total_medio_pago2 = Convert.ToDecimal(tablaTemp.Rows[i]["TARJETA"]);
+                                                clinea.total_medio_pago2 = Convert.ToDecimal(tabla.Rows[i]["TARJETA"]);
                                                 break;
                                         }
                                         m_existente += 1;
                                     }
-                                    if (Convert.ToDecimal(tablaTemp.Rows[i]["SINPE"]) > 0)
+                                    if (Convert.ToDecimal(tabla.Rows[i]["SINPE"]) > 0)
                                     {
                                         switch (m_existente)
                                         {
                                             case 1:
                                                 clinea.tipo_medio_pago1 = "06";
                                                 clinea.medio_pago_otros1 = "SINPE";
-                                                clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["SINPE"]);
+                                                clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["SINPE"]);
                                                 break;
                                             case 2:
                                                 clinea.tipo_medio_pago2 = "06";
                                                 clinea.medio_pago_otros2 = "SINPE";
-                                                clinea.total_medio_pago2 = Convert.ToDecimal(tablaTemp.Rows[i]["SINPE"]);
+                                                clinea.total_medio_pago2 = Convert.ToDecimal(tabla.Rows[i]["SINPE"]);
                                                 break;
                                             case 3:
                                                 clinea.tipo_medio_pago3 = "06";
                                                 clinea.medio_pago_otros3 = "SINPE";
-                                                clinea.total_medio_pago3 = Convert.ToDecimal(tablaTemp.Rows[i]["SINPE"]);
+                                                clinea.total_medio_pago3 = Convert.ToDecimal(tabla.Rows[i]["SINPE"]);
                                                 break;
                                         }
                                         m_existente += 1;
                                     }
-                                    if (Convert.ToDecimal(tablaTemp.Rows[i]["TRANSFE"]) > 0)
+                                    if (Convert.ToDecimal(tabla.Rows[i]["TRANSFE"]) > 0)
                                     {
                                         switch (m_existente)
                                         {
                                             case 1:
                                                 clinea.tipo_medio_pago1 = "04";
                                                 clinea.medio_pago_otros1 = "TRANSFERENCIA";
-                                                clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["TRANSFE"]);
+                                                clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["TRANSFE"]);
                                                 break;
                                             case 2:
                                                 clinea.tipo_medio_pago2 = "04";
                                                 clinea.medio_pago_otros2 = "TRANSFERENCIA";
-                                                clinea.total_medio_pago2 = Convert.ToDecimal(tablaTemp.Rows[i]["TRANSFE"]);
+                                                clinea.total_medio_pago2 = Convert.ToDecimal(tabla.Rows[i]["TRANSFE"]);
                                                 break;
                                             case 3:
                                                 clinea.tipo_medio_pago3 = "04";
                                                 clinea.medio_pago_otros3 = "TRANSFERENCIA";
-                                                clinea.total_medio_pago3 = Convert.ToDecimal(tablaTemp.Rows[i]["TRANSFE"]);
+                                                clinea.total_medio_pago3 = Convert.ToDecimal(tabla.Rows[i]["TRANSFE"]);
                                                 break;
                                             case 4:
                                                 clinea.tipo_medio_pago4 = "04";
                                                 clinea.medio_pago_otros4 = "TRANSFERENCIA";
-                                                clinea.total_medio_pago4 = Convert.ToDecimal(tablaTemp.Rows[i]["TRANSFE"]);
+                                                clinea.total_medio_pago4 = Convert.ToDecimal(tabla.Rows[i]["TRANSFE"]);
                                                 break;
                                         }
                                         m_existente += 1;
                                     }
-                                    if (Convert.ToDecimal(tablaTemp.Rows[i]["OTROS"]) > 0)
+                                    if (Convert.ToDecimal(tabla.Rows[i]["OTROS"]) > 0)
                                     {
                                         // Slots stop at 4. When all five methods are present,
                                         // OTROS would be the fifth and matches no case, so it is
@@ -841,22 +833,22 @@ namespace EnvioWebService
                                             case 1:
                                                 clinea.tipo_medio_pago1 = "99";
                                                 clinea.medio_pago_otros1 = "OTROS";
-                                                clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["OTROS"]);
+                                                clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["OTROS"]);
                                                 break;
                                             case 2:
                                                 clinea.tipo_medio_pago2 = "99";
                                                 clinea.medio_pago_otros2 = "OTROS";
-                                                clinea.total_medio_pago2 = Convert.ToDecimal(tablaTemp.Rows[i]["OTROS"]);
+                                                clinea.total_medio_pago2 = Convert.ToDecimal(tabla.Rows[i]["OTROS"]);
                                                 break;
                                             case 3:
                                                 clinea.tipo_medio_pago3 = "99";
                                                 clinea.medio_pago_otros3 = "OTROS";
-                                                clinea.total_medio_pago3 = Convert.ToDecimal(tablaTemp.Rows[i]["OTROS"]);
+                                                clinea.total_medio_pago3 = Convert.ToDecimal(tabla.Rows[i]["OTROS"]);
                                                 break;
                                             case 4:
                                                 clinea.tipo_medio_pago4 = "99";
                                                 clinea.medio_pago_otros4 = "OTROS";
-                                                clinea.total_medio_pago4 = Convert.ToDecimal(tablaTemp.Rows[i]["OTROS"]);
+                                                clinea.total_medio_pago4 = Convert.ToDecimal(tabla.Rows[i]["OTROS"]);
                                                 break;
                                         }
                                         m_existente += 1;
@@ -872,23 +864,23 @@ namespace EnvioWebService
                             }
                             catch
                             {
-                                switch (Convert.ToString(tablaTemp.Rows[i]["SERIE3"]))
+                                switch (Convert.ToString(tabla.Rows[i]["SERIE3"]))
                                 {
                                     case "EFE":
                                         clinea.tipo_medio_pago1 = "01";
                                         clinea.medio_pago_otros1 = "EFECTIVO";
-                                        clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                        clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
                                         break;
                                     case "TAR":
                                         clinea.tipo_medio_pago1 = "02";
                                         clinea.medio_pago_otros1 = "TARJETA";
-                                        clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                        clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
 
                                         break;
                                     default:
                                         clinea.tipo_medio_pago1 = "01";
                                         clinea.medio_pago_otros1 = "EFECTIVO";
-                                        clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                                        clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
                                         break;
                                 }
                             }
@@ -902,7 +894,7 @@ namespace EnvioWebService
                             // "CREDITO" and the full MONTO.
                             clinea.tipo_medio_pago1 = "01";
                             clinea.medio_pago_otros1 = "CREDITO";
-                            clinea.total_medio_pago1 = Convert.ToDecimal(tablaTemp.Rows[i]["MONTO"]);
+                            clinea.total_medio_pago1 = Convert.ToDecimal(tabla.Rows[i]["MONTO"]);
                         }
 
                         // SERIE3 ,Tipo Pago Efe, Tar, Blanco, S (porque hago la venta con sinpe) J pendiente
@@ -916,10 +908,10 @@ namespace EnvioWebService
                             // MONEDA 1 means USD and any other number means CRC. An empty MONEDA
                             // leaves moneda and tipo_cambio unset here. TCAMBIO keeps its decimals
                             // (for example, 520.75). An empty TCAMBIO or a value of 0 or less gives 1.
-                            if (Convert.ToString(tablaTemp.Rows[i]["MONEDA"]) != "")
+                            if (Convert.ToString(tabla.Rows[i]["MONEDA"]) != "")
                             {
                                 clinea.moneda = Convert.ToInt64(tabla.Rows[i]["MONEDA"]) == 1 ? "USD" : "CRC";
-                                clinea.tipo_cambio = (Convert.ToString(tablaTemp.Rows[i]["TCAMBIO"]) != "") ? (Convert.ToDecimal(tabla.Rows[i]["TCAMBIO"]) > 0 ? Convert.ToDecimal(tablaTemp.Rows[i]["TCAMBIO"]) : 1) : 1;
+                                clinea.tipo_cambio = (Convert.ToString(tabla.Rows[i]["TCAMBIO"]) != "") ? (Convert.ToDecimal(tabla.Rows[i]["TCAMBIO"]) > 0 ? Convert.ToDecimal(tabla.Rows[i]["TCAMBIO"]) : 1) : 1;
                             }
 
 
@@ -960,7 +952,7 @@ namespace EnvioWebService
 
                             // Ticket credit notes (NCT) are matched only to tickets. All other
                             // notes are matched to a CON or CRE invoice.
-                            if (Convert.ToString(tablaTemp.Rows[i]["SERIE"]) == "NCT")
+                            if (Convert.ToString(tabla.Rows[i]["SERIE"]) == "NCT")
                                 infoReferenciaDoc = baseDatos.obtenerDocumentoReferencia(numrefDevolucion, "TIQ", "TIQ");
                             else
                                 infoReferenciaDoc = baseDatos.obtenerDocumentoReferencia(numrefDevolucion, "CON", "CRE");
@@ -1088,17 +1080,17 @@ namespace EnvioWebService
 
                         // The "otros" field holds an XML fragment. NOTAFAC comes first and the
                         // order number is added after it, each inside its own OtroTexto element.
-                        if (!(tablaTemp.Rows[i]["NOTAFAC"] is DBNull))
+                        if (!(tabla.Rows[i]["NOTAFAC"] is DBNull))
                         {
-                            clinea.otros = "<OtroTexto>" + Convert.ToString(tablaTemp.Rows[i]["NOTAFAC"]) + "</OtroTexto>";
+                            clinea.otros = "<OtroTexto>" + Convert.ToString(tabla.Rows[i]["NOTAFAC"]) + "</OtroTexto>";
                         }
                         else clinea.otros = "";
 
 
 
-                        if (!(tablaTemp.Rows[i]["ORDEN"] is DBNull))
+                        if (!(tabla.Rows[i]["ORDEN"] is DBNull))
                         {
-                            clinea.otros = clinea.otros + "<OtroTexto> Numero de Orden:" + Convert.ToString(tablaTemp.Rows[i]["ORDEN"]) + "</OtroTexto>";
+                            clinea.otros = clinea.otros + "<OtroTexto> Numero de Orden:" + Convert.ToString(tabla.Rows[i]["ORDEN"]) + "</OtroTexto>";
                         }
 
 
@@ -1260,7 +1252,6 @@ namespace EnvioWebService
 
                                         clineaDetalle.clave = clinea.clave;
                                         clineaDetalle.numero_linea = (j + 1);
-                                        numLinea = clineaDetalle.numero_linea;
                                         clineaDetalle.partida_arancelaria = "0";
                                         clineaDetalle.tipo_cod_producto = "01";
                                         clineaDetalle.codigo_producto = Convert.ToString(infoFacturaDetalle.Rows[j]["CODIGO"]);
@@ -1291,7 +1282,7 @@ namespace EnvioWebService
                                         clineaDetalle.codigo_cabys = Convert.ToString(infoFacturaDetalle.Rows[j]["CABYS"]);
                                         // The line amount is rounded to 2 places. For example, 3 ×
                                         // 1000.005 = 3000.015 rounds to 3000.02.
-                                        clineaDetalle.monto_total = Math.Round(Convert.ToDecimal(clineaDetalle.cantidad * clineaDetalle.precio_unitario), 2);
+                                        clineaDetalle.monto_total = Math.Round(clineaDetalle.cantidad * clineaDetalle.precio_unitario, 2);
 
                                         // HACER CALCULO DESCUENTO
                                         if ((infoFacturaDetalle.Rows[j]["DESCUENTO"]) is DBNull)
@@ -1424,12 +1415,12 @@ namespace EnvioWebService
                                             // Exemption data is read from the header row. When
                                             // INCLUIREXO is 1, every line of the document gets the
                                             // same exemption document.
-                                            if (!(tablaTemp.Rows[i]["INCLUIREXO"] is DBNull))
+                                            if (!(tabla.Rows[i]["INCLUIREXO"] is DBNull))
                                             {
-                                                if (Convert.ToInt32(tablaTemp.Rows[i]["INCLUIREXO"]) == 1)
+                                                if (Convert.ToInt32(tabla.Rows[i]["INCLUIREXO"]) == 1)
                                                 {
                                                     clineaDetalle.exoneracion1_incluir = 1;
-                                                    clineaDetalle.exoneracion1_numero_doc = Convert.ToString(tablaTemp.Rows[i]["NUMDOC"]);
+                                                    clineaDetalle.exoneracion1_numero_doc = Convert.ToString(tabla.Rows[i]["NUMDOC"]);
 
 
                                                     Welravel.ConsultasAPI consultasAPI = new Welravel.ConsultasAPI();
@@ -1465,8 +1456,8 @@ namespace EnvioWebService
                                                         // A one-character TIPODOCEX gets a leading zero
                                                         // before the switch, so "2" matches case "02" and
                                                         // "8" matches case "08".
-                                                        if (Convert.ToString(tablaTemp.Rows[i]["TIPODOCEX"]).Length > 1) clineaDetalle.exoneracion1_tipo_doc = Convert.ToString(tablaTemp.Rows[i]["TIPODOCEX"]);
-                                                        else clineaDetalle.exoneracion1_tipo_doc = "0" + Convert.ToString(tablaTemp.Rows[i]["TIPODOCEX"]);
+                                                        if (Convert.ToString(tabla.Rows[i]["TIPODOCEX"]).Length > 1) clineaDetalle.exoneracion1_tipo_doc = Convert.ToString(tabla.Rows[i]["TIPODOCEX"]);
+                                                        else clineaDetalle.exoneracion1_tipo_doc = "0" + Convert.ToString(tabla.Rows[i]["TIPODOCEX"]);
 
                                                         // Types "02" and "08" use fixed document, article,
                                                         // subsection, institution and date values. The row's
@@ -1484,7 +1475,7 @@ namespace EnvioWebService
 
                                                                 // A DateTime passed to Convert.ToDateTime comes back
                                                                 // as it is. The culture has no effect on it.
-                                                                clineaDetalle.exoneracion1_fecha_doc = Convert.ToDateTime(new DateTime(2019, 07, 29), new System.Globalization.CultureInfo("hu-HU"));
+                                                                clineaDetalle.exoneracion1_fecha_doc = new DateTime(2019, 07, 29);
                                                                 break;
                                                             case "08":
                                                                 clineaDetalle.exoneracion1_numero_doc = "Ley IVA 6826";
@@ -1493,7 +1484,7 @@ namespace EnvioWebService
                                                                 clineaDetalle.exoneracion1_inciso = 2;
                                                                 clineaDetalle.exoneracion1_institucion = "01";
                                                                 clineaDetalle.exoneracion1_institucion_otros = "";
-                                                                clineaDetalle.exoneracion1_fecha_doc = Convert.ToDateTime(new DateTime(2019, 07, 01), new System.Globalization.CultureInfo("hu-HU"));
+                                                                clineaDetalle.exoneracion1_fecha_doc = new DateTime(2019, 07, 01);
                                                                 break;
                                                             default:
                                                                 // The padded values "0" (from an empty TIPODOCEX)
@@ -1503,26 +1494,26 @@ namespace EnvioWebService
                                                                 // If FECHAEXO cannot be parsed, the outer catch
                                                                 // clears exoneracion1_incluir, and the line is
                                                                 // stored without the exemption flag.
-                                                                DateTime infoFechaExoneracion = Convert.ToDateTime(Convert.ToString(tablaTemp.Rows[i]["FECHAEXO"], new System.Globalization.CultureInfo("hu-HU")), new System.Globalization.CultureInfo("hu-HU"));
+                                                                DateTime infoFechaExoneracion = Convert.ToDateTime(Convert.ToString(tabla.Rows[i]["FECHAEXO"], new System.Globalization.CultureInfo("hu-HU")), new System.Globalization.CultureInfo("hu-HU"));
                                                                 clineaDetalle.exoneracion1_fecha_doc = infoFechaExoneracion;
                                                                 try
                                                                 {
-                                                                    clineaDetalle.exoneracion1_tipo_doc_otro = Convert.ToString(tablaTemp.Rows[i]["TIPDOCOTRO"]);
+                                                                    clineaDetalle.exoneracion1_tipo_doc_otro = Convert.ToString(tabla.Rows[i]["TIPDOCOTRO"]);
                                                                     // A blank, zero or unconvertible ARTICULOEX or
                                                                     // INCISOEX gives 0. A conversion error in this block
                                                                     // resets all five values to their defaults.
-                                                                    if (!string.IsNullOrWhiteSpace(Convert.ToString(tablaTemp.Rows[i]["ARTICULOEX"])) && Convert.ToInt32(tablaTemp.Rows[i]["ARTICULOEX"]) != 0) clineaDetalle.exoneracion1_articulo = Convert.ToInt32(tablaTemp.Rows[i]["ARTICULOEX"]);
+                                                                    if (!string.IsNullOrWhiteSpace(Convert.ToString(tabla.Rows[i]["ARTICULOEX"])) && Convert.ToInt32(tabla.Rows[i]["ARTICULOEX"]) != 0) clineaDetalle.exoneracion1_articulo = Convert.ToInt32(tabla.Rows[i]["ARTICULOEX"]);
                                                                     else clineaDetalle.exoneracion1_articulo = 0;
-                                                                    if (!string.IsNullOrWhiteSpace(Convert.ToString(tablaTemp.Rows[i]["INCISOEX"])) && Convert.ToInt32(tablaTemp.Rows[i]["INCISOEX"]) != 0)
-                                                                        clineaDetalle.exoneracion1_inciso = Convert.ToInt32(tablaTemp.Rows[i]["INCISOEX"]);
+                                                                    if (!string.IsNullOrWhiteSpace(Convert.ToString(tabla.Rows[i]["INCISOEX"])) && Convert.ToInt32(tabla.Rows[i]["INCISOEX"]) != 0)
+                                                                        clineaDetalle.exoneracion1_inciso = Convert.ToInt32(tabla.Rows[i]["INCISOEX"]);
                                                                     else clineaDetalle.exoneracion1_inciso = 0;
 
-                                                                    if (Convert.ToString(tablaTemp.Rows[i]["INSTIEX"]).Length > 1)
-                                                                        clineaDetalle.exoneracion1_institucion = Convert.ToString(tablaTemp.Rows[i]["INSTIEX"]);
-                                                                    else clineaDetalle.exoneracion1_institucion = "0" + Convert.ToString(tablaTemp.Rows[i]["INSTIEX"]);
+                                                                    if (Convert.ToString(tabla.Rows[i]["INSTIEX"]).Length > 1)
+                                                                        clineaDetalle.exoneracion1_institucion = Convert.ToString(tabla.Rows[i]["INSTIEX"]);
+                                                                    else clineaDetalle.exoneracion1_institucion = "0" + Convert.ToString(tabla.Rows[i]["INSTIEX"]);
                                                                     // An empty or zero institution defaults to "01".
                                                                     if (string.IsNullOrWhiteSpace(clineaDetalle.exoneracion1_institucion) || clineaDetalle.exoneracion1_institucion == "0") clineaDetalle.exoneracion1_institucion = "01";
-                                                                    clineaDetalle.exoneracion1_institucion_otros = Convert.ToString(tablaTemp.Rows[i]["INSTIEXNOM"]);
+                                                                    clineaDetalle.exoneracion1_institucion_otros = Convert.ToString(tabla.Rows[i]["INSTIEXNOM"]);
 
                                                                 }
                                                                 catch
@@ -1575,9 +1566,6 @@ namespace EnvioWebService
                                         // The header id is looked up by key once for each line.
                                         // This is why the header insert has to come first.
                                         int idEncLinea = baseDatos.obtenerIdEncabezado(clineaDetalle.clave);
-                                        clave = clineaDetalle.clave;
-                                        irr = idEncLinea;
-                                        numLineaC = clineaDetalle.numero_linea + 1;
 
                                         // The transaction type column is always '01'. The
                                         // impuesto2 and exoneracion2 fields are never set in this
@@ -1636,7 +1624,7 @@ namespace EnvioWebService
                                             "`monto_total_linea`)" +
 
 
-                                            " VALUE ( " + "'" + irr + "'," + "'" + EscaparSql(clineaDetalle.clave) + "', " + "'" + clineaDetalle.numero_linea + "', " + "'" + EscaparSql(clineaDetalle.codigo_cabys) + "'," + "'01','" + EscaparSql(clineaDetalle.tipo_cod_producto) + "'," + @"'" + EscaparSql(clineaDetalle.codigo_producto) + "', " + "'" + clineaDetalle.servicio + "', " +
+                                            " VALUE ( " + "'" + idEncLinea + "'," + "'" + EscaparSql(clineaDetalle.clave) + "', " + "'" + clineaDetalle.numero_linea + "', " + "'" + EscaparSql(clineaDetalle.codigo_cabys) + "'," + "'01','" + EscaparSql(clineaDetalle.tipo_cod_producto) + "'," + @"'" + EscaparSql(clineaDetalle.codigo_producto) + "', " + "'" + clineaDetalle.servicio + "', " +
                                             "'" + clineaDetalle.cantidad + "', " +
                                             "'" + EscaparSql(clineaDetalle.unidad_medida) + "', " +
                                             "'" + EscaparSql(clineaDetalle.detalle.Replace("'", "")) + "', " +
@@ -1706,11 +1694,11 @@ namespace EnvioWebService
                                 }
                             }
 
-                            string comaVar = "\"";
+                            string comillas = "\"";
                             // The source row is marked done by FACTURA and SERIE even when
                             // incluirNC1_2025 blocked the inserts, so a note without a reference
                             // is not retried.
-                            baseDatos.modificarEstado(("UPDATE TABLA250 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + tabla.Rows[i]["FACTURA"] + " and SERIE= " + comaVar + tabla.Rows[i]["SERIE"] + comaVar) ?? "");
+                            baseDatos.modificarEstado("UPDATE TABLA250 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + tabla.Rows[i]["FACTURA"] + " and SERIE= " + comillas + tabla.Rows[i]["SERIE"] + comillas);
 
 
                         }
@@ -1748,7 +1736,6 @@ namespace EnvioWebService
 
                                             clineaDetalle.clave = clinea.clave;
                                             clineaDetalle.numero_linea = (j + 1);
-                                            numLinea = clineaDetalle.numero_linea;
                                             clineaDetalle.partida_arancelaria = "0";
                                             clineaDetalle.codigo_cabys = "";
                                             clineaDetalle.tipo_cod_producto = "01";
@@ -1772,7 +1759,7 @@ namespace EnvioWebService
                                             clineaDetalle.codigo_cabys = Convert.ToString(infoFacturaDetalle.Rows[j]["CABYS"]);
                                             // Unlike the first branch, this line amount is not
                                             // rounded to 2 places.
-                                            clineaDetalle.monto_total = Convert.ToDecimal(clineaDetalle.cantidad * clineaDetalle.precio_unitario);
+                                            clineaDetalle.monto_total = clineaDetalle.cantidad * clineaDetalle.precio_unitario;
 
                                             // HACER CALCULO DESCUENTO
                                             if ((infoFacturaDetalle.Rows[j]["DESCUENTO"]) is DBNull)
@@ -1893,12 +1880,12 @@ namespace EnvioWebService
                                                 // branch. The API lookup comes first, the row's
                                                 // fields are the fallback, and types "02" and "08"
                                                 // use fixed values.
-                                                if (!(tablaTemp.Rows[i]["INCLUIREXO"] is DBNull))
+                                                if (!(tabla.Rows[i]["INCLUIREXO"] is DBNull))
                                                 {
-                                                    if (Convert.ToInt32(tablaTemp.Rows[i]["INCLUIREXO"]) == 1)
+                                                    if (Convert.ToInt32(tabla.Rows[i]["INCLUIREXO"]) == 1)
                                                     {
                                                         clineaDetalle.exoneracion1_incluir = 1;
-                                                        clineaDetalle.exoneracion1_numero_doc = Convert.ToString(tablaTemp.Rows[i]["NUMDOC"]);
+                                                        clineaDetalle.exoneracion1_numero_doc = Convert.ToString(tabla.Rows[i]["NUMDOC"]);
 
                                                         Welravel.ConsultasAPI consultasAPI = new Welravel.ConsultasAPI();
 
@@ -1924,8 +1911,8 @@ namespace EnvioWebService
                                                         else
                                                         {
 
-                                                            if (Convert.ToString(tablaTemp.Rows[i]["TIPODOCEX"]).Length > 1) clineaDetalle.exoneracion1_tipo_doc = Convert.ToString(tablaTemp.Rows[i]["TIPODOCEX"]);
-                                                            else clineaDetalle.exoneracion1_tipo_doc = "0" + Convert.ToString(tablaTemp.Rows[i]["TIPODOCEX"]);
+                                                            if (Convert.ToString(tabla.Rows[i]["TIPODOCEX"]).Length > 1) clineaDetalle.exoneracion1_tipo_doc = Convert.ToString(tabla.Rows[i]["TIPODOCEX"]);
+                                                            else clineaDetalle.exoneracion1_tipo_doc = "0" + Convert.ToString(tabla.Rows[i]["TIPODOCEX"]);
 
                                                             switch (clineaDetalle.exoneracion1_tipo_doc)
                                                             {
@@ -1938,7 +1925,7 @@ namespace EnvioWebService
                                                                     clineaDetalle.exoneracion1_institucion_otros = "";
 
 
-                                                                    clineaDetalle.exoneracion1_fecha_doc = Convert.ToDateTime(new DateTime(2019, 07, 29), new System.Globalization.CultureInfo("hu-HU"));
+                                                                    clineaDetalle.exoneracion1_fecha_doc = new DateTime(2019, 07, 29);
                                                                     break;
                                                                 case "08":
                                                                     clineaDetalle.exoneracion1_numero_doc = "Ley IVA 6826";
@@ -1947,7 +1934,7 @@ namespace EnvioWebService
                                                                     clineaDetalle.exoneracion1_inciso = 2;
                                                                     clineaDetalle.exoneracion1_institucion = "01";
                                                                     clineaDetalle.exoneracion1_institucion_otros = "";
-                                                                    clineaDetalle.exoneracion1_fecha_doc = Convert.ToDateTime(new DateTime(2019, 07, 01), new System.Globalization.CultureInfo("hu-HU"));
+                                                                    clineaDetalle.exoneracion1_fecha_doc = new DateTime(2019, 07, 01);
                                                                     break;
                                                                 default:
 
@@ -1955,20 +1942,20 @@ namespace EnvioWebService
 
                                                                     if (clineaDetalle.exoneracion1_tipo_doc == "0" || clineaDetalle.exoneracion1_tipo_doc == "01") clineaDetalle.exoneracion1_tipo_doc = "04";
 
-                                                                    DateTime infoFechaExoneracion = Convert.ToDateTime(Convert.ToString(tablaTemp.Rows[i]["FECHAEXO"], new System.Globalization.CultureInfo("hu-HU")), new System.Globalization.CultureInfo("hu-HU"));
+                                                                    DateTime infoFechaExoneracion = Convert.ToDateTime(Convert.ToString(tabla.Rows[i]["FECHAEXO"], new System.Globalization.CultureInfo("hu-HU")), new System.Globalization.CultureInfo("hu-HU"));
                                                                     clineaDetalle.exoneracion1_fecha_doc = infoFechaExoneracion;
                                                                     try
                                                                     {
-                                                                        clineaDetalle.exoneracion1_tipo_doc_otro = Convert.ToString(tablaTemp.Rows[i]["TIPDOCOTRO"]);
-                                                                        if (!string.IsNullOrWhiteSpace(Convert.ToString(tablaTemp.Rows[i]["ARTICULOEX"])) && Convert.ToInt32(tablaTemp.Rows[i]["ARTICULOEX"]) != 0) clineaDetalle.exoneracion1_articulo = Convert.ToInt32(tablaTemp.Rows[i]["ARTICULOEX"]);
+                                                                        clineaDetalle.exoneracion1_tipo_doc_otro = Convert.ToString(tabla.Rows[i]["TIPDOCOTRO"]);
+                                                                        if (!string.IsNullOrWhiteSpace(Convert.ToString(tabla.Rows[i]["ARTICULOEX"])) && Convert.ToInt32(tabla.Rows[i]["ARTICULOEX"]) != 0) clineaDetalle.exoneracion1_articulo = Convert.ToInt32(tabla.Rows[i]["ARTICULOEX"]);
                                                                         else clineaDetalle.exoneracion1_articulo = 0;
-                                                                        if (!string.IsNullOrWhiteSpace(Convert.ToString(tablaTemp.Rows[i]["INCISOEX"])) && Convert.ToInt32(tablaTemp.Rows[i]["INCISOEX"]) != 0) clineaDetalle.exoneracion1_inciso = Convert.ToInt32(tablaTemp.Rows[i]["INCISOEX"]);
+                                                                        if (!string.IsNullOrWhiteSpace(Convert.ToString(tabla.Rows[i]["INCISOEX"])) && Convert.ToInt32(tabla.Rows[i]["INCISOEX"]) != 0) clineaDetalle.exoneracion1_inciso = Convert.ToInt32(tabla.Rows[i]["INCISOEX"]);
                                                                         else clineaDetalle.exoneracion1_inciso = 0;
 
-                                                                        if (Convert.ToString(tablaTemp.Rows[i]["INSTIEX"]).Length > 1) clineaDetalle.exoneracion1_institucion = Convert.ToString(tablaTemp.Rows[i]["INSTIEX"]);
-                                                                        else clineaDetalle.exoneracion1_institucion = "0" + Convert.ToString(tablaTemp.Rows[i]["INSTIEX"]);
+                                                                        if (Convert.ToString(tabla.Rows[i]["INSTIEX"]).Length > 1) clineaDetalle.exoneracion1_institucion = Convert.ToString(tabla.Rows[i]["INSTIEX"]);
+                                                                        else clineaDetalle.exoneracion1_institucion = "0" + Convert.ToString(tabla.Rows[i]["INSTIEX"]);
                                                                         if (string.IsNullOrWhiteSpace(clineaDetalle.exoneracion1_institucion) || clineaDetalle.exoneracion1_institucion == "0") clineaDetalle.exoneracion1_institucion = "01";
-                                                                        clineaDetalle.exoneracion1_institucion_otros = Convert.ToString(tablaTemp.Rows[i]["INSTIEXNOM"]);
+                                                                        clineaDetalle.exoneracion1_institucion_otros = Convert.ToString(tabla.Rows[i]["INSTIEXNOM"]);
 
                                                                     }
                                                                     catch
@@ -2024,9 +2011,6 @@ namespace EnvioWebService
                                             clineaDetalle.exoneracion2_tarifa_exonerada = 0;
 
                                             int idEncLinea = baseDatos.obtenerIdEncabezado(clineaDetalle.clave);
-                                            clave = clineaDetalle.clave;
-                                            irr = idEncLinea;
-                                            numLineaC = clineaDetalle.numero_linea + 1;
 
                                             string query1 = "INSERT INTO LINEA (" +
                                                              "`id_encabezado`, " +
@@ -2147,19 +2131,19 @@ namespace EnvioWebService
                                     }
                                 }
                                 // Cuando sale un error con la factura asignar el valor para que no me de error en el envio de notasdeCreito1
-                                string comaVar = "\"";
+                                string comillas = "\"";
                                 // The row is marked done after the missing lines are added, so the
                                 // next call skips it.
-                                baseDatos.modificarEstado(("UPDATE TABLA250 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + tabla.Rows[i]["FACTURA"] + " and SERIE= " + comaVar + tabla.Rows[i]["SERIE"] + comaVar) ?? "");
+                                baseDatos.modificarEstado("UPDATE TABLA250 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + tabla.Rows[i]["FACTURA"] + " and SERIE= " + comillas + tabla.Rows[i]["SERIE"] + comillas);
 
                             }
                             else
                             {
                                 // The header and its lines are both stored already, so the only
                                 // step left is to mark the source row.
-                                string comaVar = "\"";
+                                string comillas = "\"";
                                 // la factura ya fue procesada pero falta marcarlo con terminado
-                                baseDatos.modificarEstado(("UPDATE TABLA250 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + tabla.Rows[i]["FACTURA"] + " and SERIE= " + comaVar + tabla.Rows[i]["SERIE"] + comaVar) ?? "");
+                                baseDatos.modificarEstado("UPDATE TABLA250 SET TRIBUTA = 'TERMINADO' WHERE FACTURA = " + tabla.Rows[i]["FACTURA"] + " and SERIE= " + comillas + tabla.Rows[i]["SERIE"] + comillas);
                             }
 
 
@@ -2175,9 +2159,9 @@ namespace EnvioWebService
                 {
                     // The error is logged together with the document number. TRIBUTA is not
                     // changed, so the row is tried again on the next call.
-                    var Fctura = Convert.ToString(tablaTemp.Rows[i]["FACTURA"]);
+                    var factura = Convert.ToString(tabla.Rows[i]["FACTURA"]);
                     clsDataBase datab = new clsDataBase();
-                    datab.RegistrarError("Numero de Factura: " + Fctura + ", Error ocurrido dentro de la clase clsRegistroGS: " + Environment.NewLine +
+                    datab.RegistrarError("Numero de Factura: " + factura + ", Error ocurrido dentro de la clase clsRegistroGS: " + Environment.NewLine +
                        err.Message + ", StackTrace:  " + err.StackTrace);
 
                 }
