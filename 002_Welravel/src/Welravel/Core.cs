@@ -27,8 +27,7 @@ namespace Welravel
 
         private static string Base64Encode(string cadena)
         {
-            byte[] dataByte = new byte[cadena.Length];
-            dataByte = System.Text.Encoding.UTF8.GetBytes(cadena);
+            byte[] dataByte = System.Text.Encoding.UTF8.GetBytes(cadena);
             // The text is turned into UTF-8 bytes before Base64, so accented characters survive.
             // For example, "Ab" becomes "QWI=".
             string strValor = Convert.ToBase64String(dataByte);
@@ -1439,7 +1438,6 @@ namespace Welravel
             procesando_consultar = true;
 
             Encabezado encabezado = new Encabezado();
-            Linea linea = new Linea();
 
             try
             {
@@ -1571,7 +1569,6 @@ namespace Welravel
             procesando_consultar = true;
 
             ReciboEncabezado recibo_encabezado = new ReciboEncabezado();
-            ReciboLinea recibo_linea = new ReciboLinea();
 
             try
             {

@@ -302,7 +302,7 @@ namespace Welravel
                 {
                     Registro.id = Convert.ToInt32(Tabla.Rows[i]["id"]);
                     //Acceso rápido
-                    Registro._44 = Convert.ToInt32((Tabla.Rows[i]["_44"]));
+                    Registro._44 = Convert.ToInt32(Tabla.Rows[i]["_44"]);
                     //Usuario y contraseña para el acceso rápido
                     Registro.usuario = Convert.ToString(Tabla.Rows[i]["usuario"]).Trim();
                     Registro.password = Convert.ToString(Tabla.Rows[i]["password"]).Trim();

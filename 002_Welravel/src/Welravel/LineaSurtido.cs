@@ -80,7 +80,7 @@ namespace Welravel
         public int EjectarSQL(string Query)
         {
             // The value returned comes straight from clsDataBase.EjecutarSQL.
-            return (BaseDatos.EjecutarSQL(Query));
+            return BaseDatos.EjecutarSQL(Query);
         }
 
         /// <summary>

@@ -41,7 +41,6 @@ namespace Welravel
         {
 	        try
 	        {
-                byte[] myDataBuffer = new byte[0];
                 WebRequest myWebRequest = WebRequest.Create(url_descarga + archivo_descargar);
 
                 using WebResponse myWebResponse = myWebRequest.GetResponse();
@@ -50,11 +49,11 @@ namespace Welravel
 
                 byte[] myBuffer = new byte[1024];
 
-                int TotalContentLenght = (int)myWebResponse.ContentLength;
+                int TotalContentLength = (int)myWebResponse.ContentLength;
 
                 ByteArgs args = new ByteArgs();
                 args.downloaded = 0;
-                args.total = TotalContentLenght;
+                args.total = TotalContentLength;
 
                 if (bytesDownloaded != null)
                     bytesDownloaded(args);
@@ -66,8 +65,8 @@ namespace Welravel
 
                     if (bytesRead == 0)
                     {
-                        args.downloaded = TotalContentLenght;
-                        args.total = TotalContentLenght;
+                        args.downloaded = TotalContentLength;
+                        args.total = TotalContentLength;
                         if (bytesDownloaded != null)
                             bytesDownloaded(args);
                         break;
@@ -76,12 +75,12 @@ namespace Welravel
                     outStream.Write(myBuffer, 0, bytesRead);
 
                     args.downloaded += bytesRead;
-                    args.total = TotalContentLenght;
+                    args.total = TotalContentLength;
 
                     if (bytesDownloaded != null)
                         bytesDownloaded(args);
                 }
-                myDataBuffer = outStream.ToArray();
+                byte[] myDataBuffer = outStream.ToArray();
                 myStream.Close();
                 outStream.Close();
 
@@ -107,9 +106,7 @@ namespace Welravel
                     Directory.CreateDirectory(carpeta_local);
                 }
 
-                bool Conectar = Conectar_descargar(url_descarga, archivo_descargar, carpeta_local);
-
-                return Conectar;
+                return Conectar_descargar(url_descarga, archivo_descargar, carpeta_local);
 	        }
 	        catch (Exception)
 	        {

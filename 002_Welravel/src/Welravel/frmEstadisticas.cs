@@ -35,7 +35,7 @@ namespace Welravel
             // text.
             try
             {
-                txtTotalGeneral2018.Text = Convert.ToString(Convert.ToString(Estadisticas.ObtenerTotalGeneral()));
+                txtTotalGeneral2018.Text = Convert.ToString(Estadisticas.ObtenerTotalGeneral());
                 txtTotalEnviado2018.Text = Convert.ToString(Estadisticas.ObtenerTotalEnviado());
             }
             catch (Exception ex)
